@@ -101,7 +101,7 @@ namespace Melsatia.Installer
                     ConsistencyManager manager = ConsistencyManager.Instance;
                     
 
-                    if (Status.Instance.CurrentStatus == InstallStatus.Present)
+                    if (Status.Instance.CurrentStatus == InstallStatus.NOACTION)
                     {
                         
                         InstallerUI.Instance.Close();
@@ -111,7 +111,7 @@ namespace Melsatia.Installer
                                                                 InstallerResourceManager.Instance.GetResourceString("MelsatiaCaption"),
                                                                 InstallerResourceManager.Instance.GetResourceString("Ok"), "");
                     }
-                    else if (manager.Consistent == ConsistencyStatus.Failure)
+                    else if (manager.Consistent != ConsistencyStatus.NONCONSISTENT)
                     {
                     
                         message = InstallerResourceManager.Instance.GetResourceString("InstallationFailed");
@@ -369,15 +369,15 @@ namespace Melsatia.Installer
         {
             try
             {
-                if (Status.Instance.CurrentStatus == InstallStatus.PendingUpgrade)
+                if (Status.Instance.CurrentStatus == InstallStatus.UPGRADE)
                 {
                     String sid = WindowsIdentity.GetCurrent().User.Value;
-                    if (Status.Instance.Type == InstallerVersion.Internal || Status.Instance.Type == InstallerVersion.External)
+                    if (Status.Instance.Type == InstallerVersion.MELSATIASINGLEUSER || Status.Instance.Type == InstallerVersion.MSI)
                     {
                         if (sid != Status.Instance.MelsatiaInUser)
                             return false;
                     }
-                    if (Status.Instance.Type == InstallerVersion.External)
+                    if (Status.Instance.Type == InstallerVersion.MSI)
                     {
                         RegistryKey hklm = Registry.CurrentUser.OpenSubKey("Software\\MelsatiaInstall", true);
 

@@ -769,7 +769,7 @@ namespace Melsatia.Installer
             return false;
         }
 
-        private string GetHashOfFile(string filePath)
+        internal static string GetHashOfFile(string filePath)
         {
             if (File.Exists(filePath))
             {
@@ -780,7 +780,7 @@ namespace Melsatia.Installer
             return string.Empty;
         }
 
-        private byte[] ReadBinaryFile(string sFileName)
+        private static byte[] ReadBinaryFile(string sFileName)
         {
             byte[] data;
             using (FileStream fileStream = File.OpenRead(sFileName))
@@ -792,7 +792,7 @@ namespace Melsatia.Installer
             return data;
         }
 
-        private string ToHexa(byte[] data)
+        private static string ToHexa(byte[] data)
         {
             StringBuilder builder = new StringBuilder();
             for (int index = 0; index < data.Length; index++)
@@ -825,7 +825,7 @@ namespace Melsatia.Installer
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        private bool Decompress(Stream source, Stream destination)
+        internal static bool Decompress(Stream source, Stream destination)
         {
             try
             {

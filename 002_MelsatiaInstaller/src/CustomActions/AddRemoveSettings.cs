@@ -3,7 +3,6 @@ using System.IO;
 using Microsoft.Win32;
 using Melsatia.Installer.Utilities;
 using System.Security.Principal;
-using Melsatia.Installer.WindowsServices;
 
 namespace Melsatia.Installer.CustomActions
 {
@@ -113,7 +112,7 @@ namespace Melsatia.Installer.CustomActions
 					iKey.SetValue("BuildTracker",ConsistencyManager.Instance.Tracker);
 					iKey.SetValue("TargetDir", Status.Instance.InstallDirectory);
 					iKey.SetValue("Version",Status.Instance.Version);
-					if(Status.Instance.CurrentStatus==InstallerStatus.ISNEW)
+					if(Status.Instance.CurrentStatus==InstallStatus.INSTALL)
 						iKey.SetValue("ShowWelcomePage","1");					
 					iKey.Close();
 				}
