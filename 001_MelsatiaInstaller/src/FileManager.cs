@@ -354,7 +354,7 @@ namespace Melsatia.Installer
             if (!Directory.Exists(currdir))
                 return false;
 
-            currdir = Path.Combine(currdir, "InstallerLib.Resources.dll");
+            currdir = Path.Combine(currdir, "InstallerLib.resources.dll");
 
             if (!File.Exists(currdir))
                 return false;

@@ -446,7 +446,8 @@ namespace Melsatia.Installer
         /// <returns>string installation directory</returns>
         private string GetInstallDir()
         {
-            installDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Melsatia");
+            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            installDir = System.IO.Path.Combine(programFiles != string.Empty ? programFiles : Environment.GetEnvironmentVariable("ProgramFiles"), @"Melsatia");
             return installDir;
         }
 
