@@ -67,7 +67,7 @@ namespace Melsatia.Installer
                     // overwrites its values.
                     key = key.CreateSubKey("Melsatia");
                     key.SetValue("DisplayName", "Melsatia");
-                    key.SetValue("Uninstallstring", Path.Combine(Status.Instance.InstallDirectory, "Install.exe uninstall"));
+                    key.SetValue("UninstallString", Path.Combine(Status.Instance.InstallDirectory, "Install.exe uninstall"));
                     // An int is stored as a REG_DWORD, so NoModify and NoRepair read back as 1.
                     key.SetValue("NoModify", nValue);
                     key.SetValue("NoRepair", nValue);

@@ -54,6 +54,13 @@ namespace Melsatia.Installer.CustomActions
 			return false;
 		}
 
+		/// The user's SID; Mono has none, so there the user's name stands in for it.
+		private static string CurrentUser()
+		{
+			try { return WindowsIdentity.GetCurrent().User.Value; }
+			catch (NotImplementedException) { return WindowsIdentity.GetCurrent().Name; }
+		}
+
 		private bool CreateEntry(bool add)
 		{
 			try
@@ -73,7 +80,7 @@ namespace Melsatia.Installer.CustomActions
 					tempKey.SetValue("DisplayName", "Melsatia");
 					string exeUninstall = Path.Combine(Status.Instance.InstallDirectory,"Install.exe");
 					exeUninstall = exeUninstall + " -task=uninstall -partner=" + Status.Instance.Partner;
-					tempKey.SetValue("Uninstallstring", exeUninstall);
+					tempKey.SetValue("UninstallString", exeUninstall);
 					tempKey.SetValue("NoModify", tempVar);
 					tempKey.SetValue("NoRepair", tempVar);
 					tempKey.SetValue("DisplayIcon", Path.Combine(Status.Instance.InstallDirectory,"melsatia.ico"));
@@ -82,7 +89,7 @@ namespace Melsatia.Installer.CustomActions
 					tempKey.SetValue("Language", Status.Instance.Language);
 					tempKey.SetValue("Type", "MultiUser");
 					
-					tempKey.SetValue("User", WindowsIdentity.GetCurrent().User.Value); 
+					tempKey.SetValue("User", CurrentUser()); 
 					
 					tempKey.SetValue("Partner", Status.Instance.Partner);
 					

@@ -27,7 +27,7 @@ namespace Melsatia.Installer.CustomActions
 
         public bool UndoProcessAction()
         {
-            string systemRoot = Environment.SystemDirectory.Substring(0, 3);
+            string systemRoot = SystemRoot();
             string data = Path.Combine(systemRoot, "Melsatia_e29f1fe6_Content");
             try
             {
@@ -44,6 +44,15 @@ namespace Melsatia.Installer.CustomActions
         }
 
         #endregion
+
+        /// The drive of the system folder, e.g. C:\; Mono has no system folder, so there the
+        /// SystemDrive variable names it.
+        private static string SystemRoot()
+        {
+            if (Environment.SystemDirectory != string.Empty)
+                return Environment.SystemDirectory.Substring(0, 3);
+            return Environment.GetEnvironmentVariable("SystemDrive") ?? Path.GetPathRoot(Path.GetTempPath());
+        }
 
         #region Public methods
 
@@ -72,7 +81,7 @@ namespace Melsatia.Installer.CustomActions
                 if (File.Exists(source))
                 {
                     ///Create content folder in system root or delete if already existing
-                    string systemRoot = Environment.SystemDirectory.Substring(0, 3);
+                    string systemRoot = SystemRoot();
                     string dataFolder = Path.Combine(systemRoot, "Melsatia_e29f1fe6_Content");
                      
 

@@ -269,7 +269,6 @@ namespace Melsatia.Installer.CustomActions
 
         private void InstallIEToolbar(bool install)
         {
-            System.EnterpriseServices.Internal.Publish p = new System.EnterpriseServices.Internal.Publish();
             string regSvr32Path = Path.Combine(System.Environment.SystemDirectory, "regsvr32.exe");
             string dir = Status.Instance.InstallDirectory;
             string[] assemblies = new string[]{
@@ -299,6 +298,8 @@ namespace Melsatia.Installer.CustomActions
 
             if (File.Exists(assemblyPath))
             {
+                // Made only here: Mono does not implement Publish, and needs it only with the plug-in.
+                System.EnterpriseServices.Internal.Publish p = new System.EnterpriseServices.Internal.Publish();
                 try
                 {
                     if (install)
