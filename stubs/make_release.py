@@ -3,21 +3,23 @@
 
 Not a part of the product: the real releases are made elsewhere. From the build output it writes
 RELEASE_DIR/files/ (Install.exe, Install.exe.config, InstallerLib.dll and the libraries beside it,
-Actions.xml, the client stand-in MelsatiaClient.exe, Version.txt gzipped as Version.txt.igz, and
-extras.agz: a gzipped tar of the FirefoxToolbar and LanguageResources folders with its own
-InstallFiles/InstallFilesen-GB.xml, whose entries are Local:// urls), Version.txt, InstallFiles.xml and InstallFiles.xml.gz with
-each file's MD5, and content.xml naming one pack, packs/sample.wpk, below BASE_URL.
-The same folder serves as the AGZs_ folder of a local installation.
+Actions.xml, the client stand-in MelsatiaClient.exe, Version.txt gzipped as Version.txt.igz and,
+with --agz, extras.agz: a gzipped tar of the FirefoxToolbar and LanguageResources folders with its
+own InstallFiles/InstallFilesen-GB.xml, whose entries are Local:// urls), Version.txt,
+InstallFiles.xml and InstallFiles.xml.gz with each file's MD5, Actions.xml, content.xml naming one
+pack, packs/sample.wpk, below BASE_URL, SupportedLanguages.xml (en-GB and fr-FR) and a
+LanguageResources/languagepack.<code>.tar.gz for each. The same folder serves as the AGZs_ folder of
+a local installation.
 
-Usage: make_release.py BUILD_DIR RELEASE_DIR BASE_URL [VERSION]
+Usage: make_release.py BUILD_DIR RELEASE_DIR BASE_URL [--version VERSION] [--agz]
 """
+import argparse
 import glob
 import gzip
 import hashlib
 import io
 import os
 import shutil
-import sys
 import tarfile
 from xml.sax.saxutils import escape
 
@@ -60,9 +62,35 @@ def extras_agz(path, version):
         f.write(raw.getvalue())
 
 
+LANGUAGES = {"en-GB": "English", "fr-FR": "Fran\u00e7ais"}
+
+
+def languages(release):
+    """SupportedLanguages.xml and a language pack for each language in it."""
+    os.makedirs(os.path.join(release, "LanguageResources"), exist_ok=True)
+    xml = '<?xml version="1.0" encoding="utf-8"?>\n<languages>\n'
+    for code, name in LANGUAGES.items():
+        xml += ("  <language>\n    <languagecountrycode>%s</languagecountrycode>\n"
+                "    <languagename>%s</languagename>\n  </language>\n" % (code, name))
+        data = ("Melsatia=Melsatia (%s)\n" % code).encode("utf-8")
+        info = tarfile.TarInfo(code + "/strings.txt")
+        info.size = len(data)
+        with tarfile.open(os.path.join(release, "LanguageResources", "languagepack.%s.tar.gz" % code), "w:gz") as tar:
+            tar.addfile(info, io.BytesIO(data))
+    with open(os.path.join(release, "SupportedLanguages.xml"), "w", encoding="utf-8") as f:
+        f.write(xml + "</languages>\n")
+
+
 def main():
-    build, release, base_url = sys.argv[1], sys.argv[2], sys.argv[3].rstrip("/") + "/"
-    version = sys.argv[4] if len(sys.argv) > 4 else "1.0.0.0"
+    parser = argparse.ArgumentParser()
+    parser.add_argument("build")
+    parser.add_argument("release")
+    parser.add_argument("base_url")
+    parser.add_argument("--version", default="1.0.0.0")
+    parser.add_argument("--agz", action="store_true")
+    options = parser.parse_args()
+    build, release, version = options.build, options.release, options.version
+    base_url = options.base_url.rstrip("/") + "/"
     files = os.path.join(release, "files")
     os.makedirs(files, exist_ok=True)
     os.makedirs(os.path.join(release, "packs"), exist_ok=True)
@@ -75,7 +103,10 @@ def main():
         f.write(version + "\n")
     with open(os.path.join(release, "Version.txt"), "rb") as src, gzip.open(os.path.join(files, "Version.txt.igz"), "wb") as dst:
         dst.write(src.read())
-    extras_agz(os.path.join(files, "extras.agz"), version)
+    if options.agz:
+        extras_agz(os.path.join(files, "extras.agz"), version)
+    shutil.copy(os.path.join(build, "Actions.xml"), os.path.join(release, "Actions.xml"))
+    languages(release)
 
     entries = []
     for name in sorted(os.listdir(files)):

@@ -416,6 +416,9 @@ namespace Melsatia.Installer
             string installPath =
                             System.Environment.GetFolderPath(
                             System.Environment.SpecialFolder.ProgramFiles);
+            // Mono has no Program Files folder; there the ProgramFiles variable names it.
+            if (installPath == string.Empty)
+                installPath = Environment.GetEnvironmentVariable("ProgramFiles");
 
             installPath = Path.Combine(installPath, "Melsatia");
 
@@ -423,7 +426,8 @@ namespace Melsatia.Installer
 
             // A process cannot remove a folder it is using as its current directory, so the
             // working directory is moved to the system folder first.
-            Directory.SetCurrentDirectory(Environment.SystemDirectory);
+            // Mono has no system folder; there the temporary folder serves.
+            Directory.SetCurrentDirectory(Environment.SystemDirectory != string.Empty ? Environment.SystemDirectory : Path.GetTempPath());
             // We expect to arrive here only when there is nothing 
             // installed via our setup/sdk
             // we just need to delete the directory.But only if 

@@ -521,7 +521,7 @@ namespace Melsatia.Installer
 		private void WriteXMLEntryToStream(FileMapEntry entry , XmlTextWriter writer)
 		{
 			/// Start of file element
-			writer.WriteStartElement("File");
+			writer.WriteStartElement("file");
 			try
 			{
 				/// Name, Status, Compatible, Version, Type,DownloadUrl,Installpath,MD5

@@ -20,7 +20,7 @@ namespace Melsatia.Tests
         private readonly List<Process> processes = new List<Process>();
         private Process server;
 
-        public Sandbox(bool networkInstall = true)
+        public Sandbox(bool networkInstall = true, bool agz = true)
         {
             foreach (string dir in new[] { App, Temp, ProgramFiles, Home, Drive })
                 Directory.CreateDirectory(dir);
@@ -29,7 +29,7 @@ namespace Melsatia.Tests
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            Start("python3", Stub("make_release.py") + " \"" + BuildDir + "\" \"" + Release + "\" " + ServerUrl, Root).WaitForExit();
+            Start("python3", Stub("make_release.py") + " \"" + BuildDir + "\" \"" + Release + "\" " + ServerUrl + (agz ? " --agz" : ""), Root).WaitForExit();
             WriteParams(networkInstall);
             StartServer();
         }
@@ -128,10 +128,11 @@ namespace Melsatia.Tests
             return File.Exists(file) ? File.ReadAllText(file) : null;
         }
 
-        private Process Start(string program, string arguments, string dir)
+        public Process Start(string program, string arguments, string dir, bool readOutput = false)
         {
             ProcessStartInfo info = new ProcessStartInfo(program, arguments);
             info.UseShellExecute = false;
+            info.RedirectStandardOutput = readOutput;
             info.WorkingDirectory = dir;
             info.EnvironmentVariables["TEMP"] = Temp;
             info.EnvironmentVariables["temp"] = Temp;
