@@ -174,8 +174,7 @@ namespace Melsatia.Installer
 			if (value % barOffset == 0)
 			{
 				lastProgressBarValue++;
-				progressBar.Increment(1);
-				progressBar.Invalidate();
+				IncrementProgressBar(1);
 			}
 		}
 
@@ -186,10 +185,24 @@ namespace Melsatia.Installer
 		public void IncrementProgressBarBy(int value)
 		{
 			lastProgressBarValue += value;
-			progressBar.Increment(value);
-			progressBar.Invalidate();
+			IncrementProgressBar(value);
 			System.Threading.Thread.Sleep(500);
 
+		}
+
+		/// <summary>
+		/// moves the bar on the window's own thread, as SetText does: the download threads call in
+		/// together, and Mono's drawing (libgdiplus) breaks when several threads draw at once
+		/// </summary>
+		private void IncrementProgressBar(int value)
+		{
+			if (this.InvokeRequired)
+			{
+				this.BeginInvoke(new IncrementDelegate(IncrementProgressBar), new Object[] { value });
+				return;
+			}
+			progressBar.Increment(value);
+			progressBar.Invalidate();
 		}
 
 		/// <summary>
@@ -471,6 +484,7 @@ namespace Melsatia.Installer
 		}
 
 		private delegate void SetTextDelegate(bool install);
+		private delegate void IncrementDelegate(int value);
 
 	}
 	/// <summary>
