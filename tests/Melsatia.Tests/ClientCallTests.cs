@@ -98,7 +98,7 @@ namespace Melsatia.Tests
                 Directory.CreateDirectory(Path.Combine(sandbox.Home, ".mono", "registry", "CurrentUser", "software", "melsatiainstall", "upgradeon"));
                 Assert.Contains("Uninstall actions: True", RunExample(sandbox, missing + " en-GB uninstall"));
                 Assert.Null(sandbox.RegistryValues(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Melsatia"));
-                Assert.False(links.Any(File.Exists));
+                Assert.DoesNotContain(links, File.Exists);
                 Assert.False(Directory.Exists(sandbox.InstallDir));
             }
         }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security;
 using System.Threading;
 
 namespace Melsatia.Tests
@@ -122,10 +123,29 @@ namespace Melsatia.Tests
             return condition();
         }
 
-        public string RegistryValues(string machineKey)
+        /// <summary>
+        /// The values of a key in Mono's registry files, e.g. LocalMachine\Software\MelsatiaInstall;
+        /// a key without a hive is under LocalMachine. Null when the key has no values.
+        /// </summary>
+        public string RegistryValues(string key)
         {
-            string file = Path.Combine(Registry, "LocalMachine", machineKey.ToLowerInvariant().Replace('\\', Path.DirectorySeparatorChar), "values.xml");
+            string hive = key.Substring(0, key.IndexOf('\\'));
+            if (hive != "ClassesRoot" && hive != "CurrentUser" && hive != "LocalMachine")
+                key = "LocalMachine\\" + key;
+            hive = key.Substring(0, key.IndexOf('\\'));
+            string root = hive == "CurrentUser" ? Path.Combine(Home, ".mono", "registry") : Registry;
+            string file = Path.Combine(root, hive, key.Substring(hive.Length + 1).ToLowerInvariant().Replace('\\', Path.DirectorySeparatorChar), "values.xml");
             return File.Exists(file) ? File.ReadAllText(file) : null;
+        }
+
+        /// <summary>
+        /// Sets a string value under HKLM as Windows would have it, e.g. the hosts folder.
+        /// </summary>
+        public void SetMachineValue(string key, string name, string value)
+        {
+            string dir = Path.Combine(Registry, "LocalMachine", key.ToLowerInvariant().Replace('\\', Path.DirectorySeparatorChar));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "values.xml"), "<values><value name=\"" + name + "\" type=\"string\">" + SecurityElement.Escape(value) + "</value></values>");
         }
 
         public Process Start(string program, string arguments, string dir, bool readOutput = false)
@@ -142,6 +162,7 @@ namespace Melsatia.Tests
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = AppData;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(TestEnvironment.SourceDir, "stubs", "Shell32", "bin");
             info.EnvironmentVariables["PATH"] = Path.Combine(TestEnvironment.SourceDir, "stubs", "netsh") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             Process process = Process.Start(info);
             processes.Add(process);

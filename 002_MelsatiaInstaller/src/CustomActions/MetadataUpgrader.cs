@@ -41,12 +41,12 @@ namespace Melsatia.Installer.CustomActions
 
         public bool DoProcessAction()
         {
-            return true;
+            return UpdateMetadataStore();
         }
 
         public bool UpgradeProcessAction()
         {
-            return true;
+            return UpdateMetadataStore();
         }
 
         public bool UndoProcessAction()
