@@ -69,10 +69,10 @@ namespace Melsatia.Tests
             return "\"" + Path.Combine(TestEnvironment.SourceDir, "stubs", name) + "\"";
         }
 
-        public void WriteParams(bool networkInstall)
+        public void WriteParams(bool networkInstall, string updateServer = null)
         {
             File.WriteAllText(Path.Combine(App, "Params.xml"),
-                "<Params><Tracker>7</Tracker><Version>1.0.0.0</Version><UpdateServer>" + ServerUrl + "</UpdateServer>" +
+                "<Params><Tracker>7</Tracker><Version>1.0.0.0</Version><UpdateServer>" + (updateServer ?? ServerUrl) + "</UpdateServer>" +
                 "<RealUpdateServer>" + ServerUrl + "</RealUpdateServer><NetworkInstall>" + (networkInstall ? "true" : "false") +
                 "</NetworkInstall><ContentInstaller>true</ContentInstaller></Params>");
         }
