@@ -25,7 +25,7 @@ namespace Melsatia.Tests
         {
             foreach (string dir in new[] { App, Temp, ProgramFiles, Home, Drive })
                 Directory.CreateDirectory(dir);
-            CopyDirectory(BuildDir, App);
+            Melsatia.Installer.Utilities.Utilities.CopyDirectory(BuildDir, App);
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -167,15 +167,6 @@ namespace Melsatia.Tests
             Process process = Process.Start(info);
             processes.Add(process);
             return process;
-        }
-
-        private static void CopyDirectory(string source, string destination)
-        {
-            Directory.CreateDirectory(destination);
-            foreach (string file in Directory.GetFiles(source))
-                File.Copy(file, Path.Combine(destination, Path.GetFileName(file)), true);
-            foreach (string dir in Directory.GetDirectories(source))
-                CopyDirectory(dir, Path.Combine(destination, Path.GetFileName(dir)));
         }
 
         public void Dispose()
