@@ -94,6 +94,11 @@ namespace Melsatia.Installer
 		{
 			try
 			{
+				if (this.InvokeRequired)
+				{
+					this.BeginInvoke(new SetLabelTextDelegate(SetlabelText), new Object[] { labelText });
+					return;
+				}
 				label.ResetText();
 				label.Text = labelText;
 			}
@@ -467,6 +472,11 @@ namespace Melsatia.Installer
 
 		public void DisableAbort()
 		{
+			if (this.InvokeRequired)
+			{
+				this.BeginInvoke(new MethodInvoker(DisableAbort));
+				return;
+			}
 			Abort.Enabled = false;
 			Abort.BackgroundImage = (Image)InstallerResourceManager.Instance.GetObject("Disabled");
 		}
@@ -485,6 +495,7 @@ namespace Melsatia.Installer
 
 		private delegate void SetTextDelegate(bool install);
 		private delegate void IncrementDelegate(int value);
+		private delegate void SetLabelTextDelegate(string labelText);
 
 	}
 	/// <summary>
