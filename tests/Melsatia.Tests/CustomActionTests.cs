@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Melsatia.Tests
@@ -36,6 +37,11 @@ namespace Melsatia.Tests
             Assert.False(Directory.Exists(sandbox.InstallDir));
         }
 
+        private static string Unescape(string xml)
+        {
+            return System.Net.WebUtility.HtmlDecode(xml);
+        }
+
         private static string AppData(Sandbox sandbox, string path)
         {
             return Path.Combine(sandbox.AppData, "Melsatia", path);
@@ -50,6 +56,7 @@ namespace Melsatia.Tests
                 Assert.Contains("Install.exe -task=uninstall -partner=GA", sandbox.RegistryValues(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Melsatia"));
                 Assert.Contains("<value name=\"BuildTracker\"\ntype=\"int\">7</value>", sandbox.RegistryValues(@"Software\MelsatiaInstall"));
                 Assert.NotNull(sandbox.RegistryValues(@"ClassesRoot\.wpk"));
+                Assert.Contains("\"" + Path.Combine(sandbox.InstallDir, "MelsatiaClient.exe") + "\" wpk=", Unescape(sandbox.RegistryValues(@"ClassesRoot\Melsatia.Webpack\shell\open\command")));
                 Remove(sandbox, "AddRemoveSettings");
                 Assert.Null(sandbox.RegistryValues(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Melsatia"));
                 Assert.Null(sandbox.RegistryValues(@"Software\MelsatiaInstall"));
@@ -67,6 +74,13 @@ namespace Melsatia.Tests
                 Assert.StartsWith("name=MelsatiaClient dir=in action=allow program=" + Path.Combine(sandbox.InstallDir, "MelsatiaClient.exe"), File.ReadAllText(rules));
                 Remove(sandbox, "AddFirewallRuleAction");
                 Assert.Equal(string.Empty, File.ReadAllText(rules));
+            }
+            using (Sandbox sandbox = new Sandbox())
+            {
+                // Without netsh the rule is not made, and the install goes on.
+                sandbox.Netsh = false;
+                Install(sandbox, "AddFirewallRuleAction");
+                Assert.Contains("Error adding rule for firewall", sandbox.Log);
             }
         }
 
@@ -106,7 +120,9 @@ namespace Melsatia.Tests
                 using (Sandbox sandbox = new Sandbox())
                 {
                     Directory.CreateDirectory(Path.Combine(packs, "Packs"));
-                    File.WriteAllText(Path.Combine(packs, "content-en-GB.xml"), "<DataStore><package><number>1</number><datapath>1.tar.gz</datapath></package></DataStore>");
+                    // The second package lacks its number.
+                    File.WriteAllText(Path.Combine(packs, "content-en-GB.xml"), "<DataStore><package><number>1</number><datapath>1.tar.gz</datapath></package>" +
+                                      "<package><datapath>1.tar.gz</datapath></package></DataStore>");
                     string page = Path.Combine(sandbox.Root, "docs", "page.html");
                     Directory.CreateDirectory(Path.GetDirectoryName(page));
                     File.WriteAllText(page, "hello");
@@ -131,6 +147,8 @@ namespace Melsatia.Tests
         {
             using (Sandbox sandbox = new Sandbox())
             {
+                Directory.CreateDirectory(AppData(sandbox, Path.Combine("Cache", "Torrent")));
+                File.WriteAllText(AppData(sandbox, Path.Combine("Cache", "Torrent", "sample.wpk")), "sample pack of an earlier install\n");
                 Install(sandbox, "DownloadPacksAction");
                 Assert.Equal("sample pack 1.0.0.0\n", File.ReadAllText(AppData(sandbox, Path.Combine("Cache", "Torrent", "sample.wpk"))));
                 Assert.DoesNotContain("DownloadUrl", File.ReadAllText(AppData(sandbox, Path.Combine("Database", "content.xml"))));
@@ -142,7 +160,7 @@ namespace Melsatia.Tests
         {
             using (Sandbox sandbox = new Sandbox())
             {
-                string old = "<DataStore><user active=\"yes\"><name>tester</name></user><package><number>1</number><packagesubscription>5^abc^x</packagesubscription></package></DataStore>";
+                string old = "<DataStore><user active=\"yes\"><name>tester</name><email>tom&amp;jerry@example.com</email></user><package><number>1</number><packagesubscription>5^abc^x</packagesubscription></package></DataStore>";
                 Directory.CreateDirectory(AppData(sandbox, "Database"));
                 File.WriteAllText(AppData(sandbox, Path.Combine("Database", "db.xml")), old);
                 Install(sandbox, "MetadataUpgrader");
@@ -150,6 +168,7 @@ namespace Melsatia.Tests
                 string upgraded = File.ReadAllText(AppData(sandbox, Path.Combine("Database", "db.xml")));
                 Assert.Contains("<name>tester</name>", upgraded);
                 Assert.Contains("<packagesubscription>5:abc</packagesubscription>", upgraded);
+                Assert.Equal("tom&jerry@example.com", XDocument.Parse(upgraded).Root.Element("user").Element("email").Value);
             }
         }
 
@@ -160,7 +179,7 @@ namespace Melsatia.Tests
             {
                 Install(sandbox, "MobilizerCustomActions");
                 Assert.Contains("URL Protocol", sandbox.RegistryValues(@"ClassesRoot\melsatia"));
-                Assert.Contains("MelsatiaClient.exe OPEN_HOME_PAGE=false", sandbox.RegistryValues(@"ClassesRoot\melsatia\shell\open\command"));
+                Assert.Contains("\"" + Path.Combine(sandbox.InstallDir, "MelsatiaClient.exe") + "\" OPEN_HOME_PAGE=false", Unescape(sandbox.RegistryValues(@"ClassesRoot\melsatia\shell\open\command")));
                 string userAgent = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings\User Agent\Post Platform";
                 Assert.Contains("Melsatia/1.0.0.0", sandbox.RegistryValues(userAgent));
                 Remove(sandbox, "MobilizerCustomActions");
@@ -211,7 +230,6 @@ namespace Melsatia.Tests
                 string firefox = Path.Combine(sandbox.Root, "firefox");
                 Directory.CreateDirectory(firefox);
                 sandbox.SetMachineValue(@"SOFTWARE\Mozilla\Mozilla Firefox\99.0 (en-GB)\Main", "Install Directory", firefox);
-                Directory.CreateDirectory(AppData(sandbox, string.Empty));
                 Install(sandbox, "Toolbars");
                 foreach (string extension in new[] { "suggest@melsatia.com", "firecache@melsatia.com" })
                     Assert.True(File.Exists(Path.Combine(firefox, "extensions", extension, "install.rdf")), extension);

@@ -19,6 +19,7 @@ namespace Melsatia.Tests
         public readonly string Root = Path.Combine(TestEnvironment.Root, "sandbox-" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
         private readonly List<Process> processes = new List<Process>();
+        public bool Netsh = true;
         private Process server;
 
         public Sandbox(bool networkInstall = true, bool agz = true)
@@ -163,7 +164,7 @@ namespace Melsatia.Tests
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(TestEnvironment.SourceDir, "stubs", "Shell32", "bin");
-            info.EnvironmentVariables["PATH"] = Path.Combine(TestEnvironment.SourceDir, "stubs", "netsh") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            info.EnvironmentVariables["PATH"] = (Netsh ? Path.Combine(TestEnvironment.SourceDir, "stubs", "netsh") + Path.PathSeparator : "") + Environment.GetEnvironmentVariable("PATH");
             Process process = Process.Start(info);
             processes.Add(process);
             return process;

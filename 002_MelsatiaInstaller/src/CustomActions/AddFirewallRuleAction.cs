@@ -45,8 +45,10 @@ namespace Melsatia.Installer.CustomActions
             catch (Exception ex)
             {
                 Status.Instance.Log.ErrorLog("Error adding rule for firewall : " + ex.Message);
+                return;
             }
             netshProcess.WaitForExit();
+            netshProcess.Close();
         }
 
     }

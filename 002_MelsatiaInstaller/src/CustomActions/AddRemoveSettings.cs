@@ -33,10 +33,10 @@ namespace Melsatia.Installer.CustomActions
 		public bool UpgradeProcessAction()
 		{
 			message = InstallerResourceManager.Instance.GetResourceString("CreatingEntries");
-			this.DoProcessAction();
+			bool tempResult = this.DoProcessAction();
 			UpdateRegistry();
 			InstallerUI.Instance.IncrementProgressBarBy(10);
-			return true;
+			return tempResult;
 		}
 
 		public bool UndoProcessAction()
@@ -76,7 +76,9 @@ namespace Melsatia.Installer.CustomActions
 				if (add) 
 				{
 					int tempVar=1;
+					RegistryKey uninstallKey = tempKey;
 					tempKey = tempKey.CreateSubKey("Melsatia");
+					uninstallKey.Close();
 					tempKey.SetValue("DisplayName", "Melsatia");
 					string exeUninstall = Path.Combine(Status.Instance.InstallDirectory,"Install.exe");
 					exeUninstall = exeUninstall + " -task=uninstall -partner=" + Status.Instance.Partner;
@@ -162,11 +164,14 @@ namespace Melsatia.Installer.CustomActions
 
 					string exeCommand = @"shell\open\command";
 					RegistryKey cmdKey = encKey.CreateSubKey(exeCommand);
-					cmdKey.SetValue("", Path.Combine(Status.Instance.InstallDirectory,"MelsatiaClient.exe") + @" wpk=""%L"" ");
+					cmdKey.SetValue("", "\"" + Path.Combine(Status.Instance.InstallDirectory,"MelsatiaClient.exe") + @""" wpk=""%L"" ");
+					cmdKey.Close();
 					
 					string melsatiaIcon = "DefaultIcon";
 					RegistryKey iconKey = encKey.CreateSubKey(melsatiaIcon);
 					iconKey.SetValue("",Path.Combine(Status.Instance.InstallDirectory,"melsatia.ico"));
+					iconKey.Close();
+					encKey.Close();
 				}
 				else
 				{

@@ -149,6 +149,14 @@ namespace Melsatia.Installer.CustomActions
                             string dataPath = Path.Combine(packsPath, datapath);
                             string depPath = Path.Combine(packsPath, dependenciespath);
                             string localDestPath = Path.Combine(dataFolder, packageNumber);
+                            // The pack's folder must lie below the content folder, which an empty,
+                            // rooted or parent-relative number would not.
+                            string contentBase = Path.GetFullPath(dataFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                            if (!Path.GetFullPath(localDestPath).StartsWith(contentBase, StringComparison.OrdinalIgnoreCase))
+                            {
+                                Status.Instance.Log.ErrorLog("Pack number is outside the content folder: " + packageNumber);
+                                continue;
+                            }
                             try
                             {
                                 if (Directory.Exists(localDestPath))
@@ -163,18 +171,21 @@ namespace Melsatia.Installer.CustomActions
                                     // Unzip the .agz file to the .tar file
                                     string tarFile = datapath.Substring(0, datapath.LastIndexOf(".gz"));
                                     string gzTarSrcFilePath = Path.Combine(localDestPath, tarFile);
-                                    FileStream srcStream = new FileStream(dataPath, FileMode.Open, FileAccess.Read);
-                                    FileStream destStream = new FileStream(gzTarSrcFilePath, FileMode.CreateNew);
-                                    bool gzipResult = Utilities.Utilities.Decompress(srcStream, destStream);
-                                    if (gzipResult)
+                                    using (FileStream srcStream = new FileStream(dataPath, FileMode.Open, FileAccess.Read))
+                                    using (FileStream destStream = new FileStream(gzTarSrcFilePath, FileMode.CreateNew))
                                     {
-                                        srcStream.Close();
-                                        destStream.Close();
-                                        Status.Instance.Log.InfoLog(dataPath + " UNGZipped successfully...");
-                                    }
-                                    else
-                                    {
-                                        Status.Instance.Log.InfoLog(dataPath + " UNGZipped failed...");
+                                        bool gzipResult = Utilities.Utilities.Decompress(srcStream, destStream);
+                                        if (gzipResult)
+                                        {
+                                            srcStream.Close();
+                                            destStream.Close();
+                                            Status.Instance.Log.InfoLog(dataPath + " UNGZipped successfully...");
+                                        }
+                                        else
+                                        {
+                                            Status.Instance.Log.InfoLog(dataPath + " UNGZipped failed...");
+                                            throw new IOException(dataPath + " is no gzip archive");
+                                        }
                                     }
                                     // Make a file stream for the untarred file
                                     FileStream fileStreamOut = new FileStream(gzTarSrcFilePath, FileMode.Open);
@@ -203,18 +214,21 @@ namespace Melsatia.Installer.CustomActions
                                     // Unzip the .agz file to the .tar file
                                     string depTarFile = dependenciespath.Substring(0, dependenciespath.LastIndexOf(".gz"));
                                     string depGZTarSrcFilePath = Path.Combine(localDestPath, depTarFile);
-                                    FileStream srcStream = new FileStream(depPath, FileMode.Open, FileAccess.Read);
-                                    FileStream destStream = new FileStream(depGZTarSrcFilePath, FileMode.Create);
-                                    bool gzipResult = Utilities.Utilities.Decompress(srcStream, destStream);
-                                    if (gzipResult)
+                                    using (FileStream srcStream = new FileStream(depPath, FileMode.Open, FileAccess.Read))
+                                    using (FileStream destStream = new FileStream(depGZTarSrcFilePath, FileMode.Create))
                                     {
-                                        srcStream.Close();
-                                        destStream.Close();
-                                        Status.Instance.Log.InfoLog(depPath + " UNGZipped successfully...");
-                                    }
-                                    else
-                                    {
-                                        Status.Instance.Log.InfoLog(depPath + " UNGZipped failed...");
+                                        bool gzipResult = Utilities.Utilities.Decompress(srcStream, destStream);
+                                        if (gzipResult)
+                                        {
+                                            srcStream.Close();
+                                            destStream.Close();
+                                            Status.Instance.Log.InfoLog(depPath + " UNGZipped successfully...");
+                                        }
+                                        else
+                                        {
+                                            Status.Instance.Log.InfoLog(depPath + " UNGZipped failed...");
+                                            throw new IOException(depPath + " is no gzip archive");
+                                        }
                                     }
                                     // Make a file stream for the untarred file
                                     FileStream fileStreamOut = new FileStream(depGZTarSrcFilePath, FileMode.Open);

@@ -7,6 +7,7 @@ using Melsatia.Installer;
 using Melsatia.Installer.Utilities;
 using System.Runtime.CompilerServices;
 using System.Collections;
+using System.Linq;
 
 namespace Melsatia.Installer.CustomActions
 {
@@ -77,7 +78,7 @@ namespace Melsatia.Installer.CustomActions
                             @"Melsatia\Database\"));
                         }
                         System.IO.File.Copy(packagePath, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                            @"Melsatia\Database\" + Path.GetFileName(packagePath)));
+                            @"Melsatia\Database\" + Path.GetFileName(packagePath)), true);
                     }
                     catch (Exception e)
                     {
@@ -144,7 +145,8 @@ namespace Melsatia.Installer.CustomActions
                     foreach (XmlNode node in nodeList)
                     {
                         XmlNodeList tNodeList = node.SelectNodes("DownloadUrl");
-                        foreach (XmlNode tNode in tNodeList)
+                        // A copy of the list, as the loop removes the nodes that it lists.
+                        foreach (XmlNode tNode in tNodeList.Cast<XmlNode>().ToList())
                         {
                             logger.InfoLog("File to download :" + tNode.FirstChild.Value);
                             list.Add(tNode.FirstChild.Value);
@@ -177,7 +179,9 @@ namespace Melsatia.Installer.CustomActions
 
             lock (syncObj)
             {
-                Monitor.Wait(syncObj);
+                // The threads may all have finished, and pulsed, before this wait begins.
+                while (count < number_of_threads)
+                    Monitor.Wait(syncObj);
             }
         }
 
@@ -219,12 +223,15 @@ namespace Melsatia.Installer.CustomActions
                     {
                         try
                         {
+                            // A pack of the same name from an earlier install is replaced.
+                            if (System.IO.File.Exists(Path.Combine(copyPath, Path.GetFileName(file))))
+                                System.IO.File.Delete(Path.Combine(copyPath, Path.GetFileName(file)));
                             System.IO.File.Move(file, Path.Combine(copyPath, Path.GetFileName(file)));
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            logger.ErrorLog("could not move " + file + "to cache folder");
-                            throw new Exception("Error moving the files");
+                            logger.ErrorLog("could not move " + file + "to cache folder: " + ex.Message);
+                            throw new Exception("Error moving the files", ex);
                         }
                     }
                 }

@@ -84,9 +84,9 @@ namespace Melsatia.Installer.CustomActions
             string origSt = st;
             try
             {
+                st = Regex.Replace(st, "&(?!(lt;|gt;|quot;|amp;))", "&amp;");
                 if (!onlyXml)
                 {
-                    st = Regex.Replace(st, "&(?!(lt;|gt;|quot;|amp;))", "&amp;");
                     st = Regex.Replace(st, "\"", "&quot;");
                 }
                 st = Regex.Replace(st, "<", "&lt;");
@@ -703,6 +703,8 @@ namespace Melsatia.Installer.CustomActions
                 }
                 catch
                 {
+                    // Deleted only once the backup holds a copy of it
+                    File.Copy(_xmlFile, orgDB, true);
                     File.Delete(_xmlFile);
                 }
                 File.Move(newDB, _xmlFile);

@@ -72,9 +72,10 @@ namespace Melsatia.Installer.CustomActions
 
                     // Set the open command in this subkey
                     RegistryKey innerSubKey = Registry.ClassesRoot.CreateSubKey(@"melsatia\shell\open\command");
-                    // With install directory C:\Apps\Melsatia, the default value becomes
-                    // C:\Apps\Melsatia\MelsatiaClient.exe OPEN_HOME_PAGE=false.
-                    innerSubKey.SetValue(null, System.IO.Path.Combine(Status.Instance.InstallDirectory, "MelsatiaClient.exe OPEN_HOME_PAGE=false"));
+                    // With install directory C:\Program Files\Melsatia, the default value becomes
+                    // "C:\Program Files\Melsatia\MelsatiaClient.exe" OPEN_HOME_PAGE=false; the quotes
+                    // keep Windows from running a program at a shorter prefix of the path.
+                    innerSubKey.SetValue(null, "\"" + System.IO.Path.Combine(Status.Instance.InstallDirectory, "MelsatiaClient.exe") + "\" OPEN_HOME_PAGE=false");
                     innerSubKey.Close();
 
                     // And close the root key
@@ -111,6 +112,10 @@ namespace Melsatia.Installer.CustomActions
                 {
                     Status.Instance.Log.InfoLog("Installing IE useragent..");
                     RegistryKey rootKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\User Agent\Post Platform");
+                    // An upgrade replaces the token of the version it upgrades.
+                    foreach (string name in rootKey.GetValueNames())
+                        if (name.StartsWith("Melsatia/"))
+                            rootKey.DeleteValue(name);
                     // Path.Combine adds no extra separator after the trailing slash, so version
                     // 3.1 yields the value name Melsatia/3.1 with empty data.
                     rootKey.SetValue(Path.Combine("Melsatia/", Status.Instance.Version), "");

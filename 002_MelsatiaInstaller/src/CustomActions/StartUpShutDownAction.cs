@@ -74,14 +74,16 @@ namespace Melsatia.Installer.CustomActions
                                 getCommand += tokenToUse;
                                 System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(getCommand);
                                 request.Method = "GET";
-                                System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse();
-                                StreamReader sr = new StreamReader(response.GetResponseStream());
-                                string line;
-                                do
+                                using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse())
+                                using (StreamReader sr = new StreamReader(response.GetResponseStream()))
                                 {
-                                    line = sr.ReadLine();
-                                } while (line != null);
-                                sr.Close(); //end
+                                    string line;
+                                    do
+                                    {
+                                        line = sr.ReadLine();
+                                    } while (line != null);
+                                    sr.Close(); //end
+                                }
                                 long time = 0;
 
                                 while (proc[i].HasExited == false)
@@ -97,9 +99,16 @@ namespace Melsatia.Installer.CustomActions
 
                             catch (Exception e)
                             {
-                                if (proc[i].HasExited == false)
+                                try
                                 {
-                                    proc[i].Kill();
+                                    if (proc[i].HasExited == false)
+                                    {
+                                        proc[i].Kill();
+                                    }
+                                }
+                                catch (Exception)
+                                {
+                                    // The client exited meanwhile, or may not be killed.
                                 }
                                 Status.Instance.Log.ErrorLog("Killing Melsatia :" + e.Message);
                             }

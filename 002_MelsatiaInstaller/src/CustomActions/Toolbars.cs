@@ -289,6 +289,7 @@ namespace Melsatia.Installer.CustomActions
                     "HTMLParser.dll",
                     "BaseServices.dll",
                     "Packaging.dll",
+                    "Interop.SHDocVw.dll",
                     "Utilities.dll",
                     "Melsatia.Thirdparty.Library.dll"
             };
@@ -471,6 +472,7 @@ namespace Melsatia.Installer.CustomActions
                 runFilePath = Path.Combine(runFilePath, "run.txt");
                 string ShortcutLocation = "Melsatia_Startup.lnk";
                 string RunFilePath = runFilePath;
+                Directory.CreateDirectory(Path.GetDirectoryName(RunFilePath));
 
                 StreamWriter sw = new StreamWriter(RunFilePath);
                 if (sw != null)
