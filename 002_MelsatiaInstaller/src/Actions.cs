@@ -3,10 +3,11 @@
  * client under the machine's uninstall key, builds and removes shortcuts, registers browser
  * toolbars, starts and stops the client, and deletes its folders and downloaded content.
  * UninstallActions sets the removal order: running clients are stopped first so their files are
- * free, then Uninstall removes content, toolbars and the program folder, and only then is the
- * uninstall entry deleted. Most steps catch and log their own exceptions to the shared Status log
- * and carry on. The HKCU UpgradeOn key links UpdateRegistry and Uninstall: while it exists,
- * Uninstall treats the run as an upgrade and keeps downloaded content.
+ * free (nothing is removed while one still runs), then Uninstall removes content, toolbars and the
+ * program folder, and only then is the uninstall entry deleted. Most steps catch and log their own
+ * exceptions to the shared Status log and carry on. The HKCU UpgradeOn key links UpdateRegistry
+ * and Uninstall: while it exists, Uninstall treats the run as an upgrade and keeps downloaded
+ * content.
  */
 namespace Melsatia.Installer
 {
@@ -39,11 +40,14 @@ namespace Melsatia.Installer
         }
 
         /// <summary>
-        /// Always returns true, because none of the called steps reports a failure back here.
+        /// Returns false, removing nothing, while a client is still running, e.g. when the user
+        /// cancels its stop; otherwise true, because none of the later steps reports a failure.
         /// </summary>
         public bool UninstallActions()
         {
             StopMelsatia();
+            if (Process.GetProcessesByName("MelsatiaClient").Length > 0)
+                return false;
             Uninstall();
             AddRemoveSettings(false);
             return true;
@@ -65,7 +69,9 @@ namespace Melsatia.Installer
                     int nValue = 1;
                     // CreateSubKey opens the Melsatia entry if it already exists, so reinstalling
                     // overwrites its values.
+                    RegistryKey uninstallKey = key;
                     key = key.CreateSubKey("Melsatia");
+                    uninstallKey.Close();
                     key.SetValue("DisplayName", "Melsatia");
                     key.SetValue("UninstallString", Path.Combine(Status.Instance.InstallDirectory, "Install.exe uninstall"));
                     // An int is stored as a REG_DWORD, so NoModify and NoRepair read back as 1.
@@ -92,11 +98,12 @@ namespace Melsatia.Installer
 
         public void MakeShortcuts(string installDir , bool DesktopShortcutToMake)
         {
-            // Runs Shortcuts.exe from the install folder with the Desktop argument and returns
-            // without waiting; nothing here catches a launch failure, so it reaches the caller.
+            // Runs Shortcuts.exe from the install folder, with the Desktop argument when a desktop
+            // shortcut is wanted, and returns without waiting; nothing here catches a launch
+            // failure, so it reaches the caller.
             Process p = new Process();
             p.StartInfo.FileName = Path.Combine(installDir,"Shortcuts.exe");
-            p.StartInfo.Arguments = "Desktop";
+            p.StartInfo.Arguments = DesktopShortcutToMake ? "Desktop" : "";
             p.StartInfo.WorkingDirectory = installDir;
             p.StartInfo.CreateNoWindow = true;
             p.Start();
@@ -240,10 +247,10 @@ namespace Melsatia.Installer
                                     }
                                     else
                                     {
-                                        // Recursively deletes the one named extension folder; if a
-                                        // profile lacks it, the throw lands in the outer catch and
-                                        // later profiles are not visited.
-                                        Directory.Delete(Path.Combine(extensionPath,"firecache@melsatia.com"),true);
+                                        // Recursively deletes the one named extension folder where
+                                        // the profile has it.
+                                        if (Directory.Exists(Path.Combine(extensionPath,"firecache@melsatia.com")))
+                                            Directory.Delete(Path.Combine(extensionPath,"firecache@melsatia.com"),true);
                                     }
                                 }
                             }// for loop
@@ -312,8 +319,7 @@ namespace Melsatia.Installer
         /// <summary>
         /// Writes run.txt in the user's AppData Melsatia folder. The first line is a fixed marker
         /// string and the second is the full path of Melsatia_Startup.lnk in installDir. The
-        /// StreamWriter replaces any earlier file, and it throws into the catch when the folder
-        /// does not exist.
+        /// StreamWriter replaces any earlier file; the folder is made first when missing.
         /// </summary>
         public void CreateRun( string installDir)
         {
@@ -328,6 +334,7 @@ namespace Melsatia.Installer
 
                     string path = "Melsatia_Startup.lnk";
                     string fileName = runTxt;
+                    Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                 
                     StreamWriter sw = new StreamWriter(fileName);
                     if (sw != null)
@@ -482,6 +489,8 @@ namespace Melsatia.Installer
             RegistryKey key =
                 Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\MelsatiaInstall\\UpgradeOn");
             
+            if (null != key)
+                key.Close();
             // Check if it not an upgrade and so we need to ask the content.
             if (null == key)
 
@@ -495,6 +504,7 @@ namespace Melsatia.Installer
                     // On a full removal the whole MelsatiaInstall key is deleted; a failure is
                     // logged and removal goes on.
                     rk.DeleteSubKeyTree("MelsatiaInstall");
+                    rk.Close();
                 }
                 catch (Exception e)
                 {
@@ -631,10 +641,17 @@ namespace Melsatia.Installer
                             catch (Exception)
                             {
                                 // Any failure, such as the STOP launch failing, falls back to
-                                // killing the process if it is still alive.
-                                if (!procArray[i].HasExited)
+                                // killing the process if it is still alive; Kill's own failure, when
+                                // the process has just exited or may not be killed, is ignored.
+                                try
                                 {
-                                    procArray[i].Kill();
+                                    if (!procArray[i].HasExited)
+                                    {
+                                        procArray[i].Kill();
+                                    }
+                                }
+                                catch (Exception)
+                                {
                                 }
                             }
                         }// if statement
