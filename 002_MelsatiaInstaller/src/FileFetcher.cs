@@ -202,6 +202,7 @@ namespace Melsatia.Installer
                             {
                                 Status.Instance.Log.ErrorLog("Malformed proxy uri");
                                 useProxy = false;
+                                return false;
                             }
                             break;
                         case "Bypass":
@@ -288,16 +289,18 @@ namespace Melsatia.Installer
 
             try
             {
-                response = (HttpWebResponse)request.GetResponse();
-                str = response.GetResponseStream();
-                FileStream fileStream = new FileStream(localPath, FileMode.Create);
-                do
+                using (response = (HttpWebResponse)request.GetResponse())
+                using (str = response.GetResponseStream())
+                using (FileStream fileStream = new FileStream(localPath, FileMode.Create))
                 {
-                    bytesRead = str.Read(buffer, 0, buffer.Length);
-                    fileStream.Write(buffer, 0, bytesRead);
-                } while (bytesRead > 0);
-                fileStream.Close();
-                str.Close();
+                    do
+                    {
+                        bytesRead = str.Read(buffer, 0, buffer.Length);
+                        fileStream.Write(buffer, 0, bytesRead);
+                    } while (bytesRead > 0);
+                    fileStream.Close();
+                    str.Close();
+                }
                 return localPath;
             }
             catch (Exception e)
@@ -356,16 +359,18 @@ namespace Melsatia.Installer
 
             try
             {
-                response = (HttpWebResponse)request.GetResponse();
-                str = response.GetResponseStream();
-                FileStream fileStream = new FileStream(localPath, FileMode.Create);
-                do
+                using (response = (HttpWebResponse)request.GetResponse())
+                using (str = response.GetResponseStream())
+                using (FileStream fileStream = new FileStream(localPath, FileMode.Create))
                 {
-                    bytesRead = str.Read(buffer, 0, buffer.Length);
-                    fileStream.Write(buffer, 0, bytesRead);
-                } while (bytesRead > 0);
-                fileStream.Close();
-                str.Close();
+                    do
+                    {
+                        bytesRead = str.Read(buffer, 0, buffer.Length);
+                        fileStream.Write(buffer, 0, bytesRead);
+                    } while (bytesRead > 0);
+                    fileStream.Close();
+                    str.Close();
+                }
                 return localPath;
             }
             catch (Exception e)
@@ -470,7 +475,7 @@ namespace Melsatia.Installer
             {
                 if (ConsistencyManager.Instance.NetworkInstallation)
                 {
-                    InstallerUI.Instance.IncrementProgressBarWithOffest(i++);
+                    InstallerUI.Instance.IncrementProgressBarWithOffest(Interlocked.Increment(ref i) - 1);
                 }
                 else if (firstPass)
                 {
@@ -550,7 +555,7 @@ namespace Melsatia.Installer
 
             while (true)
             {
-                InstallerUI.Instance.IncrementProgressBarWithOffest(i++);
+                InstallerUI.Instance.IncrementProgressBarWithOffest(Interlocked.Increment(ref i) - 1);
 
                 FileMapEntry entry = GetFileMapEntry();
                 if (entry == null || terminate || directoryFailed)
@@ -611,7 +616,10 @@ namespace Melsatia.Installer
                         entry.Downloadstatus = DownloadStatus.VERIFIED;
                         if (localPath.EndsWith(".agz"))
                         {
-                            agzFileList.Add(entry);
+                            lock (lockObj)
+                            {
+                                agzFileList.Add(entry);
+                            }
                         }
                         continue;
                     }
@@ -677,25 +685,27 @@ namespace Melsatia.Installer
                         {
                             terminate = true;
                             Status.Instance.Log.ErrorLog("failed list crossed threshold, terminating");
-                            continue;
                         }
                     }
+                    continue;
                 }
 
                 try
                 {
                     try
                     {
-                        response = (HttpWebResponse)request.GetResponse();
-                        Stream responseStream = response.GetResponseStream();
-                        FileStream fileStream = new FileStream(localPath, FileMode.Create);
-                        do
+                        using (response = (HttpWebResponse)request.GetResponse())
+                        using (Stream responseStream = response.GetResponseStream())
+                        using (FileStream fileStream = new FileStream(localPath, FileMode.Create))
                         {
-                            bytesRead = responseStream.Read(buffer, 0, buffer.Length);
-                            fileStream.Write(buffer, 0, bytesRead);
-                        } while (bytesRead > 0);
-                        fileStream.Close();
-                        responseStream.Close();
+                            do
+                            {
+                                bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                                fileStream.Write(buffer, 0, bytesRead);
+                            } while (bytesRead > 0);
+                            fileStream.Close();
+                            responseStream.Close();
+                        }
                     }
                     catch (Exception e)
                     {
@@ -704,12 +714,17 @@ namespace Melsatia.Installer
 
                     if (localPath.EndsWith(".agz"))
                     {
-                        agzFileList.Add(entry);
+                        lock (lockObj)
+                        {
+                            agzFileList.Add(entry);
+                        }
                     }
                     entry.LocalPath = localPath;
                     entry.Downloadstatus = DownloadStatus.DOWNLOADED;
 
-                    if (CheckSum(entry) && entry.Name != "InstallFiles.xml" && entry.Name != "Params.xml")
+                    // InstallFiles.xml and Params.xml pass without their checksum, as in a local
+                    // installation.
+                    if (CheckSum(entry) || entry.Name == "InstallFiles.xml" || entry.Name == "Params.xml")
                     {
                         entry.Downloadstatus = DownloadStatus.VERIFIED;
                     }
