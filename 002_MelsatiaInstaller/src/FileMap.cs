@@ -51,7 +51,7 @@ namespace Melsatia.Installer
 					DateTime fileLastTime = File.GetLastAccessTime(FileSavePath);
 					DateTime timeNow      = DateTime.Now;
 					int      diff         = timeNow.DayOfYear - fileLastTime.DayOfYear;
-					if ((fileLastTime.Year == timeNow.Year) && (diff>0 && diff<15))
+					if ((fileLastTime.Year == timeNow.Year) && (diff>=0 && diff<15))
 					
 					{
 						try {this.LoadTableFromDisk();}
@@ -361,6 +361,8 @@ namespace Melsatia.Installer
 				{
 					this.startAgain=false;
 				}
+				// The version is kept beside the entries only on disk.
+				this.fileHash.Remove("Version");
 			}
 			catch(Exception e)
 			{
@@ -389,6 +391,7 @@ namespace Melsatia.Installer
 				{
 					this.startAgain=false;
 				}
+				this.fileHash.Remove("Version");
 			}
 			catch(Exception e)
 			{
@@ -405,13 +408,15 @@ namespace Melsatia.Installer
 				stream = File.Open(this.FileSavePath,FileMode.Create,FileAccess.ReadWrite);
 				BinaryFormatter formatter = new BinaryFormatter();
 				
-				/// save the build information
+				/// save the build information, on disk only: the entries stay FileMapEntry values
 				this.fileHash["Version"] = this.version.ToString();				
 				formatter.Serialize(stream,this.fileHash);	
+				this.fileHash.Remove("Version");
 				stream.Close();
 			}
 			catch(Exception e)
 			{
+				this.fileHash.Remove("Version");
 				if(stream!=null)
 					stream.Close();
 				try
@@ -432,13 +437,15 @@ namespace Melsatia.Installer
 				stream = File.Open(path,FileMode.Create,FileAccess.ReadWrite);
 				BinaryFormatter formatter = new BinaryFormatter();
 				
-				/// save the build information
+				/// save the build information, on disk only: the entries stay FileMapEntry values
 				this.fileHash["Version"] = this.version.ToString();				
 				formatter.Serialize(stream,this.fileHash);	
+				this.fileHash.Remove("Version");
 				stream.Close();
 			}
-			catch(Exception )
+			catch(Exception e)
 			{
+				this.fileHash.Remove("Version");
 				if(stream!=null)
 					stream.Close();
 				try
@@ -447,6 +454,7 @@ namespace Melsatia.Installer
 						File.Delete(path);
 				}
 				catch {}
+				Status.Instance.Log.ErrorLog(e.ToString());
 			}
 		}
 
@@ -526,10 +534,11 @@ namespace Melsatia.Installer
 			{
 				/// Name, Status, Compatible, Version, Type,DownloadUrl,Installpath,MD5
 				writer.WriteElementString("Name",entry.Name);
-				writer.WriteElementString("Status",entry.Status.ToString());
+				/// Status and Type in the words that GetFileMapEntry reads
+				writer.WriteElementString("Status",entry.Status == FileStatus.NEW ? "new" : entry.Status == FileStatus.DELETED ? "Remove" : entry.Status == FileStatus.UPGRADE ? "Upgrade" : entry.Status.ToString());
 				writer.WriteElementString("Compatible",entry.Compatible);
 				writer.WriteElementString("Version",entry.Version);
-				writer.WriteElementString("Type",entry.Type.ToString());
+				writer.WriteElementString("Type",entry.Type.ToString().ToLowerInvariant());
 				writer.WriteElementString("DownloadUrl",entry.DownloadUrl);
 				writer.WriteElementString("InstallPath",entry.InstallPath);
 				writer.WriteElementString("MD5",entry.HashMD5);

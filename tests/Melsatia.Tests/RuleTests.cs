@@ -49,6 +49,9 @@ namespace Melsatia.Tests
                 FileMap same = new FileMap(otherXml, true);
                 Assert.True(same.Loaded);
                 Assert.NotNull(same.GetMapEntry(Path.Combine(Status.Instance.InstallDirectory, "cached.dll") + "cached.dll"));
+                // The saved version is no entry of the map.
+                Assert.Equal(new[] { Path.Combine(Status.Instance.InstallDirectory, "cached.dll") + "cached.dll" }, same.GetAllKeys());
+                Assert.Single(same.GetAllFileMapEntries());
 
                 version.SetValue(cached, "0.9.0.0");
                 cached.SaveTableToDisk();
@@ -61,6 +64,20 @@ namespace Melsatia.Tests
             {
                 File.Delete(cache);
             }
+        }
+
+        [Fact]
+        public void FileMapReadsBackTheXmlItGenerates()
+        {
+            string xml = Path.Combine(TestEnvironment.Root, "generated", "InstallFiles.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(xml));
+            File.WriteAllText(xml, "<InstallFiles><Files><file><Name>a.dll</Name><Status>Upgrade</Status><Type>dll</Type><InstallPath>a.dll</InstallPath></file>" +
+                                   "<file><Name>b.xml</Name><Status>new</Status><Type>xml</Type><InstallPath>b.xml</InstallPath></file></Files></InstallFiles>");
+            FileMap reread = new FileMap(new FileMap(xml).GenerateXMLFromMap());
+            Assert.Equal(FileStatus.UPGRADE, reread.GetMapEntry(Path.Combine(Status.Instance.InstallDirectory, "a.dll") + "a.dll").Status);
+            Assert.Equal(FileType.DLL, reread.GetMapEntry(Path.Combine(Status.Instance.InstallDirectory, "a.dll") + "a.dll").Type);
+            Assert.Equal(FileStatus.NEW, reread.GetMapEntry(Path.Combine(Status.Instance.InstallDirectory, "b.xml") + "b.xml").Status);
+            Assert.Equal(FileType.XML, reread.GetMapEntry(Path.Combine(Status.Instance.InstallDirectory, "b.xml") + "b.xml").Type);
         }
 
         [Fact]
