@@ -224,7 +224,7 @@ namespace Melsatia.Installer
                     SaveList(upgradedValues, Path.Combine(mapSaveArea, "upgradedValues.bin"));
                     SaveList(deletedValues,Path.Combine(mapSaveArea,"deletedValues.bin"));
                     //Save the InstallFiles.xml file also to the mapSaveArea
-                    File.Copy(newInstallationFile, Path.Combine(mapSaveArea, "InstallationFiles.xml"));
+                    File.Copy(newInstallationFile, Path.Combine(mapSaveArea, "InstallationFiles.xml"), true);
                 }
                 catch (Exception)
                 {
@@ -268,6 +268,8 @@ namespace Melsatia.Installer
                 catch
                 {
                 }
+                // DumpMaps reports the list as not saved
+                throw;
             }
         }
 
@@ -290,7 +292,7 @@ namespace Melsatia.Installer
                     FileMapEntry entry = newMap.GetMapEntry(fileName);
                     if (FetchDependency(entry))
                     {
-                        //FetchDependency returns true only if the download suceeded
+                        //FetchDependency returns true only if the download suceeded, now or in an earlier call
 
                         //Now check if the file downloaded matches the hashcode
                         if (CheckSum(entry))
@@ -347,6 +349,8 @@ namespace Melsatia.Installer
                         return false;
                     }
                 }
+                // An entry fetched by an earlier call is still there
+                return (entry.Downloadstatus == DownloadStatus.DOWNLOADED) || (entry.Downloadstatus == DownloadStatus.VERIFIED);
             }
             return false;
         }

@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using Melsatia.Installer;
 using Xunit;
 
 namespace Melsatia.Tests
@@ -54,6 +56,24 @@ namespace Melsatia.Tests
                 Assert.Equal(new[] { "Install.exe", "NewFile.txt" }, Directory.GetFiles(Path.Combine(area, "Files", "files")).Select(Path.GetFileName).OrderBy(name => name));
                 Assert.Equal(new[] { "InstallationFiles.xml", "addedValues.bin", "deletedValues.bin", "newMap.bin", "oldMap.bin", "upgradedValues.bin" },
                              Directory.GetFiles(Path.Combine(area, "Maps")).Select(Path.GetFileName).OrderBy(name => name, System.StringComparer.Ordinal));
+            }
+        }
+
+        [Fact]
+        public void UpgradeCanBeVerifiedAndDumpedAgain()
+        {
+            using (Sandbox sandbox = new Sandbox(true, false))
+            {
+                string map = Path.Combine(sandbox.Release, "InstallFiles.xml");
+                File.WriteAllText(map, File.ReadAllText(map).Replace("<DownloadUrl>files/", "<DownloadUrl>" + sandbox.ServerUrl + "files/"));
+                UpgradeManager upgrades = new UpgradeManager();
+                typeof(UpgradeManager).GetField("updateServer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(upgrades, sandbox.ServerUrl);
+                Assert.True(upgrades.CheckForUpgradesAvailability(Path.Combine(sandbox.Root, "none.xml")));
+                Assert.True(upgrades.MakeConsistent());
+                Assert.True(upgrades.DumpMaps());
+                // A second try, after the files are there and the maps saved.
+                Assert.True(upgrades.MakeConsistent());
+                Assert.True(upgrades.DumpMaps());
             }
         }
 
