@@ -3,9 +3,9 @@
  * after another according to the current install mode. Each action names a handler type that is
  * created by reflection and must implement IAction. Install calls DoProcessAction, upgrade calls
  * UpgradeProcessAction and remove calls UndoProcessAction. Install and upgrade run in ascending ID
- * order and, on the first false result, undo every action that already succeeded. Remove runs in
- * descending order and does not stop on a false result. Loading happens only in the constructor,
- * so ExecuteActions sees just what was read then.
+ * order and, on the first false result or exception, undo every action that already succeeded, in
+ * descending order. Remove runs in descending order and does not stop on a false result. Loading
+ * happens only in the constructor, so ExecuteActions sees just what was read then.
  */
 namespace Melsatia.Installer
 {
@@ -292,7 +292,7 @@ namespace Melsatia.Installer
                 {
                     // Type.GetType needs an assembly-qualified name unless the type lives in this
                     // assembly or mscorlib; a null type, or one not implementing IAction, throws
-                    // into the catch below, which returns false without calling RollbackActions.
+                    // into the catch below, which rolls back and returns false.
                     IAction action = (IAction)
                         Activator.CreateInstance(Type.GetType(actionTable[id].Handler));
 
@@ -359,10 +359,11 @@ namespace Melsatia.Installer
             }
             catch (Exception e)
             {
-                // An exception anywhere, including one thrown inside an action, returns false
-                // without calling RollbackActions.
+                // An exception anywhere, including one thrown inside an action, undoes the actions
+                // that succeeded and returns false.
                 InstallerUI.Instance.ShowMessage("Exception while executing actions :" + e.Message);
                 Status.Instance.Log.ErrorLog("Returning false from Action Manager :" + e.Message);
+                RollbackActions(succActions);
                 return false;
             }
             
@@ -381,15 +382,22 @@ namespace Melsatia.Installer
             {
                 if (list.Count > 0)
                 {
-                    // Undo runs in the order the actions succeeded, which is the same ascending ID
-                    // order they ran in; an exception stops the remaining undos and is only
-                    // logged.
+                    // Undo runs in descending ID order, as remove does, the reverse of the order the
+                    // actions succeeded in; an exception in one undo is logged and the rest go on.
+                    list.Reverse();
                     foreach (int i in list)
                     {
-                        IAction action = (IAction)
-                        Activator.CreateInstance(Type.GetType(actionTable[i].Handler));
-                        Status.Instance.Log.InfoLog("Rollback triggerred : Undoing : " + actionTable[i].Handler);
-                        action.UndoProcessAction();
+                        try
+                        {
+                            IAction action = (IAction)
+                            Activator.CreateInstance(Type.GetType(actionTable[i].Handler));
+                            Status.Instance.Log.InfoLog("Rollback triggerred : Undoing : " + actionTable[i].Handler);
+                            action.UndoProcessAction();
+                        }
+                        catch (Exception e)
+                        {
+                            Status.Instance.Log.ErrorLog("Performing Rollback... Error: " + e.ToString());
+                        }
                     }
                 }
             }

@@ -19,6 +19,7 @@ namespace Melsatia.Tests
     public class SecondAction : RecordingAction { }
     public class LastAction : RecordingAction { }
     public class FailingAction : RecordingAction { protected override bool Result { get { return false; } } }
+    public class ThrowingAction : RecordingAction { protected override bool Result { get { throw new IOException("disk full"); } } }
 
     /// <summary>
     /// The rules of ActionManager that install and removal rest on.
@@ -31,12 +32,17 @@ namespace Melsatia.Tests
         {
             TestEnvironment.Init();
             Directory.CreateDirectory(dir);
+            WriteActions("FailingAction");
+            RecordingAction.Calls.Clear();
+        }
+
+        private void WriteActions(string fifth)
+        {
             string actions = "<Actions>";
-            foreach (KeyValuePair<int, string> action in new Dictionary<int, string> { { 3, "SecondAction" }, { 1, "FirstAction" }, { 5, "FailingAction" }, { 7, "LastAction" } })
+            foreach (KeyValuePair<int, string> action in new Dictionary<int, string> { { 3, "SecondAction" }, { 1, "FirstAction" }, { 5, fifth }, { 7, "LastAction" } })
                 actions += "<Action><ID>" + action.Key + "</ID><Name>" + action.Value + "</Name><Handler>Melsatia.Tests." + action.Value +
                            ", Melsatia.Tests</Handler><ValidInLocalInstallation>true</ValidInLocalInstallation></Action>";
             File.WriteAllText(Path.Combine(dir, "Actions.xml"), actions + "</Actions>");
-            RecordingAction.Calls.Clear();
         }
 
         private static void SetStatus(InstallStatus status)
@@ -49,7 +55,12 @@ namespace Melsatia.Tests
         {
             SetStatus(InstallStatus.INSTALL);
             Assert.False(new ActionManager(dir).ExecuteActions());
-            Assert.Equal(new[] { "do FirstAction", "do SecondAction", "do FailingAction", "undo FirstAction", "undo SecondAction" }, RecordingAction.Calls);
+            Assert.Equal(new[] { "do FirstAction", "do SecondAction", "do FailingAction", "undo SecondAction", "undo FirstAction" }, RecordingAction.Calls);
+
+            RecordingAction.Calls.Clear();
+            WriteActions("ThrowingAction");
+            Assert.False(new ActionManager(dir).ExecuteActions());
+            Assert.Equal(new[] { "do FirstAction", "do SecondAction", "do ThrowingAction", "undo SecondAction", "undo FirstAction" }, RecordingAction.Calls);
         }
 
         [Fact]
