@@ -152,7 +152,7 @@ namespace Melsatia.Installer
 
                 if (MelsatiaInstalled())
                 {
-                    if (installedVersion != string.Empty && currentVersion != string.Empty)
+                    if (!string.IsNullOrEmpty(installedVersion) && currentVersion != string.Empty)
                     {
                         
                         installedClient = new ClientVersion(installedVersion);
@@ -276,7 +276,7 @@ namespace Melsatia.Installer
                             {
                                 try
                                 {
-                                    subKey.Close();
+                                    userWideSubKey.Close();
                                 }
                                 catch{}
 
@@ -286,6 +286,8 @@ namespace Melsatia.Installer
                         }
                         else
                         {
+                            if (userWideSubKey != null)
+                                userWideSubKey.Close();
                             this._installVersion = InstallerVersion.MELSATIA;
                         }
                     }
@@ -389,7 +391,7 @@ namespace Melsatia.Installer
                             {
                                 uninstallFile = System.IO.Path.Combine(Environment.SystemDirectory, @"msiexec.exe");
                                 uninstallArguments = @" /passive /x" + productcode;
-                                uninstallString = System.IO.Path.Combine(Environment.SystemDirectory, @"msiexec.exe") + " /passive /x{" + productcode + "}";
+                                uninstallString = System.IO.Path.Combine(Environment.SystemDirectory, @"msiexec.exe") + " /passive /x" + productcode;
                                 this._installVersion = InstallerVersion.MSI;
                                 melsatiaInUser = cuSid;
                                 return true;
@@ -482,7 +484,7 @@ namespace Melsatia.Installer
                 try
                 {
                     StreamReader reader = new StreamReader(Path.Combine(path, "productcode.txt"));
-                    strRetVal = reader.ReadLine();
+                    strRetVal = reader.ReadLine() ?? string.Empty;
                     strRetVal = strRetVal.Trim();
                     reader.Close();
                 }
@@ -524,7 +526,7 @@ namespace Melsatia.Installer
             try
             {
                 StreamReader reader = new StreamReader(fileName);
-                version = reader.ReadLine();
+                version = reader.ReadLine() ?? string.Empty;
                 version = version.Trim();
                 reader.Close();
 

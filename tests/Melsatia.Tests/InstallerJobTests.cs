@@ -92,7 +92,24 @@ namespace Melsatia.Tests
                 string entry = Path.Combine(sandbox.Registry, "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", "melsatia", "values.xml");
                 File.WriteAllText(entry, File.ReadAllText(entry).Replace("1.0.0.0", "0.9.0.0"));
                 sandbox.Run("-task=install -mode=silent");
+                // An entry of a single-user install, beside the machine-wide MelsatiaInstall key.
+                File.WriteAllText(entry, File.ReadAllText(entry).Replace("MultiUser", "SingleUser"));
+                sandbox.Run("-task=install -mode=silent");
                 Assert.Equal(1, Count(sandbox.Log, "Executing Melsatia.Installer.CustomActions.AddRemoveSettings"));
+            }
+        }
+
+        [Fact]
+        public void InstallOverAnEntryWithoutVersionInstallsAgain()
+        {
+            using (Sandbox sandbox = new Sandbox())
+            {
+                sandbox.Run("-task=install -mode=silent");
+                string entry = Path.Combine(sandbox.Registry, "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", "melsatia", "values.xml");
+                File.WriteAllText(entry, Regex.Replace(File.ReadAllText(entry), "<value name=\"DisplayVersion\"[^<]*</value>", ""));
+                sandbox.Run("-task=install -mode=silent");
+                Assert.Equal(2, Count(sandbox.Log, "Executing Melsatia.Installer.CustomActions.AddRemoveSettings"));
+                AssertInstalled(sandbox);
             }
         }
 
