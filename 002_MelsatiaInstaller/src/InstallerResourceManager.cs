@@ -1,7 +1,7 @@
 /*
  * Holds one process-wide InstallerResourceManager for localized strings and objects. Its
- * ResourceManager is built on first access from the language held in Status, and string and object
- * lookups then go through it.
+ * ResourceManager is built on first access from the language held in Status, or from en-GB when that
+ * language has no resource library, and string and object lookups then go through it.
  */
 using System;
 using System.Resources;
@@ -20,6 +20,8 @@ namespace Melsatia.Installer
         {
             installerResource = new InstallerResource(Status.Instance.Language);
             rm = installerResource.GetResource();
+            if (rm == null)
+                rm = new InstallerResource().GetResource();
         }
 
         public static InstallerResourceManager Instance
@@ -42,8 +44,7 @@ namespace Melsatia.Installer
 
         public string GetResourceString(string resourceString)
         {
-            // rm is null when no resource library existed for the language, so lookups depend on
-            // that library being present.
+            // rm is null only when neither the language nor en-GB has a resource library.
             return rm.GetString(resourceString);
         }
 

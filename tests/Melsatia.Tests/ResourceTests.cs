@@ -36,6 +36,19 @@ namespace Melsatia.Tests
             Assert.False(LanguageExists("it-IT"));
             Assert.Equal("Melsatia", new InstallerResource("en-GB").GetResource().GetString("MelsatiaCaption"));
             Assert.Null(new InstallerResource("it-IT").GetResource());
+
+            // A language without its pack reads its strings in English.
+            string language = Status.Instance.Language;
+            Status.Instance.Language = "it-IT";
+            try
+            {
+                InstallerResourceManager manager = (InstallerResourceManager)System.Activator.CreateInstance(typeof(InstallerResourceManager), true);
+                Assert.Equal("Melsatia", manager.GetResourceString("MelsatiaCaption"));
+            }
+            finally
+            {
+                Status.Instance.Language = language;
+            }
         }
 
         [Fact]
