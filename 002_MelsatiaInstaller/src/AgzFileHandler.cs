@@ -84,13 +84,15 @@ namespace Melsatia.Installer
                 try
                 {
                     string unzipPath = Path.Combine(this.UntarFilePath, "tarFile.tar"); 
-                    FileStream srcStream = new FileStream(zipPath, FileMode.Open);
-                    FileStream destStream = new FileStream(unzipPath, FileMode.Create);
-                    Utilities.Utilities.Decompress(srcStream, destStream);
-                    if (!ConsistencyManager.Instance.NetworkInstallation)
-                        InstallerUI.Instance.IncrementProgressBarBy(20);
-                    srcStream.Close();
-                    destStream.Close(); 
+                    using (FileStream srcStream = new FileStream(zipPath, FileMode.Open))
+                    using (FileStream destStream = new FileStream(unzipPath, FileMode.Create))
+                    {
+                        Utilities.Utilities.Decompress(srcStream, destStream);
+                        if (!ConsistencyManager.Instance.NetworkInstallation)
+                            InstallerUI.Instance.IncrementProgressBarBy(20);
+                        srcStream.Close();
+                        destStream.Close(); 
+                    }
                 }
                 catch (Exception e)
                 {

@@ -239,7 +239,12 @@ namespace Melsatia.Installer
 
 			}
 			else
+			{
+				// Both buttons again, where an earlier one-button dialog left only the first.
+				button2.Visible = true;
+				button1.Left = 200;
 				this.button2.Text= button2Text;
+			}
 
 		}
 

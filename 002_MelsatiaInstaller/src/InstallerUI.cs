@@ -844,16 +844,18 @@ namespace Melsatia.Installer
 				string unzippedFile = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(installXmlFile), "InstallFiles.xml");
 				try
 				{
-					System.IO.FileStream reader = new System.IO.FileStream(installXmlFile, System.IO.FileMode.Open);
-					System.IO.FileStream writer = new System.IO.FileStream(unzippedFile, System.IO.FileMode.Create);
-					if(Melsatia.Installer.Utilities.Utilities.Decompress(reader, writer))
+					using (System.IO.FileStream reader = new System.IO.FileStream(installXmlFile, System.IO.FileMode.Open))
+					using (System.IO.FileStream writer = new System.IO.FileStream(unzippedFile, System.IO.FileMode.Create))
 					{
-						reader.Close();
-						writer.Close();
-						return unzippedFile;
-					}
-					else{
-						throw new Exception("Unable to get proper formatted installfiles.xml.gz");
+						if(Melsatia.Installer.Utilities.Utilities.Decompress(reader, writer))
+						{
+							reader.Close();
+							writer.Close();
+							return unzippedFile;
+						}
+						else{
+							throw new Exception("Unable to get proper formatted installfiles.xml.gz");
+						}
 					}
 				}
 				catch (Exception)

@@ -20,7 +20,7 @@ public class LanguageList
 				if(value != null && value.Trim() != string.Empty)
 				{
 					DATA_PATH = value;
-					SUPPORTED_LANGUAGES_FILE = SUPPORTED_LANGUAGES_FILE.Replace("$MELSATIA_DATA_PATH$",DATA_PATH);
+					SUPPORTED_LANGUAGES_FILE = System.IO.Path.Combine(System.IO.Path.Combine(DATA_PATH,System.IO.Path.Combine("Melsatia","LanguageResources")),SUPPORT_LANGUAGES_FILE_NAME);
 					CurrentSupportFile = SUPPORTED_LANGUAGES_FILE;
 				}
 			}

@@ -9,12 +9,14 @@ public class Logger
 		logPath = System.IO.Path.Combine( System.Environment.GetEnvironmentVariable("TEMP"),@"Melsatia\Logs\InstallerLogs\log.txt");
 		networkLog= false;
 		InitializaLogger();	
+		Close();
 	}
 	public Logger(string path)
 	{
 		logPath = path;
 		networkLog= false;
 		InitializaLogger();
+		Close();
 	}
 	public Logger(string path,bool networkLog)
 	{
