@@ -89,7 +89,7 @@ namespace Melsatia.Installer
                     }
                     catch(Exception e)
                     {
-                        
+                        Status.Instance.Log.ErrorLog("Install stopped: " + e.ToString());
                         return;
                     }
 
@@ -263,10 +263,10 @@ namespace Melsatia.Installer
                     InstallerUI.Instance.SetlabelText(message);
                     Status.Instance.Init(true);
                     copier = new FileCopier(new FileMap(Path.Combine(Status.Instance.InstallDirectory, "InstallFiles.xml"), false));
-                    copier.ExecuteActions();
+                    bool removed = copier.ExecuteActions();
                     
                     
-                    copier.UninstallFiles();
+                    removed = copier.UninstallFiles() && removed;
 
                     InstallerUI.Instance.IncrementProgressBarBy(20);
 
@@ -274,7 +274,7 @@ namespace Melsatia.Installer
                         OpenFeedbackDialog();
 
                     
-                    DialogForm.Instance.ShowMessageBox(InstallerResourceManager.Instance.GetResourceString("UninstalledSuccessfully"),
+                    DialogForm.Instance.ShowMessageBox(InstallerResourceManager.Instance.GetResourceString(removed ? "UninstalledSuccessfully" : "UninstallFailed"),
                                                             InstallerResourceManager.Instance.GetResourceString("MelsatiaCaption"),
                                                             InstallerResourceManager.Instance.GetResourceString("Ok"), "");
                 }
@@ -384,7 +384,8 @@ namespace Melsatia.Installer
 
                         if (hklm != null)
                         {
-                            hklm.CreateSubKey("UpgradeOn");
+                            hklm.CreateSubKey("UpgradeOn").Close();
+                            hklm.Close();
                         }
 
 
@@ -458,7 +459,8 @@ namespace Melsatia.Installer
 
 	 foreach(string param in args)
 	 {
-                argline = argline + param + " ";
+                // A value with spaces stays one argument for the relaunched remover.
+                argline = argline + (param.Contains(" ") ? "\"" + param + "\"" : param) + " ";
                 
                 
                 int index = param.IndexOf('=');
@@ -546,7 +548,9 @@ namespace Melsatia.Installer
                         }
                         catch (Exception e1)
                         {
-                            
+                            Status.Instance.Log.ErrorLog("Could not copy the uninstaller to TEMP: " + e1.ToString());
+                            if (m_args.getArg("mode") != "silent")
+                                Utilities.Utilities.ShowSingleButtonSmallDialog("SpiCaption", "UninstallFailed", "Ok");
                             return;
                         }
                         
@@ -564,7 +568,9 @@ namespace Melsatia.Installer
                         }
                         catch (Exception e1)
                         {
-                            
+                            Status.Instance.Log.ErrorLog("Could not start the uninstaller: " + e1.ToString());
+                            if (m_args.getArg("mode") != "silent")
+                                Utilities.Utilities.ShowSingleButtonSmallDialog("SpiCaption", "UninstallFailed", "Ok");
                         }
                     }
                     else
