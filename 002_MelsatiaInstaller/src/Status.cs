@@ -313,6 +313,8 @@ namespace Melsatia.Installer
                     return true;
 
                 }
+                else if (userWideSubKey != null)
+                    userWideSubKey.Close();
             }
             catch (Exception ex)
             {
