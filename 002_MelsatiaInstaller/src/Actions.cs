@@ -249,8 +249,9 @@ namespace Melsatia.Installer
                                     {
                                         // Recursively deletes the one named extension folder where
                                         // the profile has it.
-                                        if (Directory.Exists(Path.Combine(extensionPath,"firecache@melsatia.com")))
-                                            Directory.Delete(Path.Combine(extensionPath,"firecache@melsatia.com"),true);
+                                        string extension = Path.Combine(extensionPath,"firecache@melsatia.com");
+                                        if (Directory.Exists(extension))
+                                            Directory.Delete(extension,true);
                                     }
                                 }
                             }// for loop

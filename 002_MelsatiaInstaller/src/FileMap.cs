@@ -411,12 +411,10 @@ namespace Melsatia.Installer
 				/// save the build information, on disk only: the entries stay FileMapEntry values
 				this.fileHash["Version"] = this.version.ToString();				
 				formatter.Serialize(stream,this.fileHash);	
-				this.fileHash.Remove("Version");
 				stream.Close();
 			}
 			catch(Exception e)
 			{
-				this.fileHash.Remove("Version");
 				if(stream!=null)
 					stream.Close();
 				try
@@ -426,6 +424,10 @@ namespace Melsatia.Installer
 				}
 				catch {}
 				Status.Instance.Log.ErrorLog(e.ToString());
+			}
+			finally
+			{
+				this.fileHash.Remove("Version");
 			}
 		}
 
@@ -440,12 +442,10 @@ namespace Melsatia.Installer
 				/// save the build information, on disk only: the entries stay FileMapEntry values
 				this.fileHash["Version"] = this.version.ToString();				
 				formatter.Serialize(stream,this.fileHash);	
-				this.fileHash.Remove("Version");
 				stream.Close();
 			}
 			catch(Exception e)
 			{
-				this.fileHash.Remove("Version");
 				if(stream!=null)
 					stream.Close();
 				try
@@ -455,6 +455,10 @@ namespace Melsatia.Installer
 				}
 				catch {}
 				Status.Instance.Log.ErrorLog(e.ToString());
+			}
+			finally
+			{
+				this.fileHash.Remove("Version");
 			}
 		}
 

@@ -31,6 +31,12 @@ namespace Melsatia.Tests
             return Regex.Matches(text, Regex.Escape(what)).Count;
         }
 
+        // The file in which Mono keeps the values of the uninstall entry.
+        private static string UninstallEntryFile(Sandbox sandbox)
+        {
+            return Path.Combine(sandbox.Registry, "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", "melsatia", "values.xml");
+        }
+
         private static void AssertInstalled(Sandbox sandbox)
         {
             foreach (string file in new[] { "Install.exe", "InstallerLib.dll", "MelsatiaClient.exe", "Actions.xml", "InstallFiles.xml",
@@ -89,7 +95,7 @@ namespace Melsatia.Tests
                 sandbox.Run("-task=install -mode=silent");
                 AssertInstalled(sandbox);
                 sandbox.Run("-task=install -mode=silent");
-                string entry = Path.Combine(sandbox.Registry, "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", "melsatia", "values.xml");
+                string entry = UninstallEntryFile(sandbox);
                 File.WriteAllText(entry, File.ReadAllText(entry).Replace("1.0.0.0", "0.9.0.0"));
                 sandbox.Run("-task=install -mode=silent");
                 // An entry of a single-user install, beside the machine-wide MelsatiaInstall key.
@@ -105,7 +111,7 @@ namespace Melsatia.Tests
             using (Sandbox sandbox = new Sandbox())
             {
                 sandbox.Run("-task=install -mode=silent");
-                string entry = Path.Combine(sandbox.Registry, "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", "melsatia", "values.xml");
+                string entry = UninstallEntryFile(sandbox);
                 File.WriteAllText(entry, Regex.Replace(File.ReadAllText(entry), "<value name=\"DisplayVersion\"[^<]*</value>", ""));
                 sandbox.Run("-task=install -mode=silent");
                 Assert.Equal(2, Count(sandbox.Log, "Executing Melsatia.Installer.CustomActions.AddRemoveSettings"));

@@ -83,6 +83,9 @@ namespace Melsatia.Installer.CustomActions
                     ///Create content folder in system root or delete if already existing
                     string systemRoot = SystemRoot();
                     string dataFolder = Path.Combine(systemRoot, "Melsatia_e29f1fe6_Content");
+                    // Each pack's folder must lie below this one, which an empty, rooted or
+                    // parent-relative pack number would not.
+                    string contentBase = Path.GetFullPath(dataFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
                      
 
                     if (Directory.Exists(dataFolder))
@@ -149,9 +152,6 @@ namespace Melsatia.Installer.CustomActions
                             string dataPath = Path.Combine(packsPath, datapath);
                             string depPath = Path.Combine(packsPath, dependenciespath);
                             string localDestPath = Path.Combine(dataFolder, packageNumber);
-                            // The pack's folder must lie below the content folder, which an empty,
-                            // rooted or parent-relative number would not.
-                            string contentBase = Path.GetFullPath(dataFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
                             if (!Path.GetFullPath(localDestPath).StartsWith(contentBase, StringComparison.OrdinalIgnoreCase))
                             {
                                 Status.Instance.Log.ErrorLog("Pack number is outside the content folder: " + packageNumber);

@@ -224,9 +224,10 @@ namespace Melsatia.Installer.CustomActions
                         try
                         {
                             // A pack of the same name from an earlier install is replaced.
-                            if (System.IO.File.Exists(Path.Combine(copyPath, Path.GetFileName(file))))
-                                System.IO.File.Delete(Path.Combine(copyPath, Path.GetFileName(file)));
-                            System.IO.File.Move(file, Path.Combine(copyPath, Path.GetFileName(file)));
+                            string cached = Path.Combine(copyPath, Path.GetFileName(file));
+                            if (System.IO.File.Exists(cached))
+                                System.IO.File.Delete(cached);
+                            System.IO.File.Move(file, cached);
                         }
                         catch (Exception ex)
                         {
