@@ -60,6 +60,7 @@ namespace Melsatia.Installer
             // Needs write access to HKLM; if access is denied or the Uninstall key is missing, the
             // catch returns false and nothing is written.
             RegistryKey key = Registry.LocalMachine;
+            RegistryKey uninstallKey = null;
             try
             {
                 key = key.OpenSubKey(
@@ -69,7 +70,7 @@ namespace Melsatia.Installer
                     int nValue = 1;
                     // CreateSubKey opens the Melsatia entry if it already exists, so reinstalling
                     // overwrites its values.
-                    RegistryKey uninstallKey = key;
+                    uninstallKey = key;
                     key = key.CreateSubKey("Melsatia");
                     uninstallKey.Close();
                     key.SetValue("DisplayName", "Melsatia");
@@ -90,6 +91,10 @@ namespace Melsatia.Installer
             }
             catch (Exception)
             {
+                if (key != null)
+                    key.Close();
+                if (uninstallKey != null)
+                    uninstallKey.Close();
                 return false;
             }
             return true;
@@ -498,9 +503,9 @@ namespace Melsatia.Installer
             {
                 // No is the default button, so accepting the default keeps the content.
                 result = MessageBox.Show("Do you want to delete content you have downloaded? Clicking \"Yes\" will delete all the web content (Web Packs and Web Sites) you have downloaded using  Melsatia. Clicking \"No\" will retain the content that you can use when you install Melsatia again. ", "Melsatia", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+                RegistryKey rk = Registry.CurrentUser;
                 try
                 {
-                    RegistryKey rk = Registry.CurrentUser;
                     rk = rk.OpenSubKey("Software", true);
                     // On a full removal the whole MelsatiaInstall key is deleted; a failure is
                     // logged and removal goes on.
@@ -509,6 +514,8 @@ namespace Melsatia.Installer
                 }
                 catch (Exception e)
                 {
+                    if (rk != null)
+                        rk.Close();
                     Status.Instance.Log.ErrorLog("Error in Uninstall: " + e.ToString());
                 }
             }

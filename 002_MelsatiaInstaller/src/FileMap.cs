@@ -455,6 +455,7 @@ namespace Melsatia.Installer
 				}
 				catch {}
 				Status.Instance.Log.ErrorLog(e.ToString());
+				throw;
 			}
 			finally
 			{

@@ -485,13 +485,16 @@ namespace Melsatia.Installer
             {
                 try
                 {
-                    StreamReader reader = new StreamReader(Path.Combine(path, "productcode.txt"));
-                    strRetVal = reader.ReadLine() ?? string.Empty;
-                    strRetVal = strRetVal.Trim();
-                    reader.Close();
+                    using (StreamReader reader = new StreamReader(Path.Combine(path, "productcode.txt")))
+                    {
+                        strRetVal = reader.ReadLine() ?? string.Empty;
+                        strRetVal = strRetVal.Trim();
+                        reader.Close();
+                    }
                 }
-                catch(Exception)
+                catch(Exception ex)
                 {
+                    logger.ErrorLog("Error reading product code :" + ex.ToString());
                 }
             }
             return strRetVal;

@@ -63,10 +63,12 @@ namespace Melsatia.Installer.CustomActions
 
 		private bool CreateEntry(bool add)
 		{
+			RegistryKey tempKey = null;
+			RegistryKey uninstallKey = null;
 			try
 			{
 				Status.Instance.Log.InfoLog("Trying to create ARP entry " + add);
-				RegistryKey tempKey = Registry.LocalMachine;
+				tempKey = Registry.LocalMachine;
 				tempKey = tempKey.OpenSubKey ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall",true);
 				if(tempKey==null)
 				{
@@ -76,7 +78,7 @@ namespace Melsatia.Installer.CustomActions
 				if (add) 
 				{
 					int tempVar=1;
-					RegistryKey uninstallKey = tempKey;
+					uninstallKey = tempKey;
 					tempKey = tempKey.CreateSubKey("Melsatia");
 					uninstallKey.Close();
 					tempKey.SetValue("DisplayName", "Melsatia");
@@ -104,6 +106,10 @@ namespace Melsatia.Installer.CustomActions
 			}
 			catch(Exception exc)
 			{
+				if(tempKey!=null)
+					tempKey.Close();
+				if(uninstallKey!=null)
+					uninstallKey.Close();
 				Status.Instance.Log.ErrorLog("An exception while handling entries in " + add + " mode. Exception :" + exc.Message);
 				return false;
 			}
