@@ -118,12 +118,13 @@ namespace Melsatia.Installer.CustomActions
 		}
 		private bool InstallTrackerInfo(bool install)
 		{
+			RegistryKey iKey = null;
 			if(install)
 			{
 				try
 				{
 					Status.Instance.Log.InfoLog("Installing tracker information.");
-					RegistryKey iKey = Registry.LocalMachine.CreateSubKey("Software\\MelsatiaInstall");
+					iKey = Registry.LocalMachine.CreateSubKey("Software\\MelsatiaInstall");
 					iKey.SetValue("BuildTracker",ConsistencyManager.Instance.Tracker);
 					iKey.SetValue("TargetDir", Status.Instance.InstallDirectory);
 					iKey.SetValue("Version",Status.Instance.Version);
@@ -142,12 +143,14 @@ namespace Melsatia.Installer.CustomActions
 			try
 			{
 				Status.Instance.Log.InfoLog("Trying to delete tracker information");
-				RegistryKey iKey = Registry.LocalMachine.OpenSubKey("Software",true);
+				iKey = Registry.LocalMachine.OpenSubKey("Software",true);
 				iKey.DeleteSubKeyTree("MelsatiaInstall");
 				iKey.Close();
 			}
 			catch(Exception exc)
 			{
+				if(iKey!=null)
+					iKey.Close();
 				Status.Instance.Log.InfoLog("Could not delete Tracker information :" + exc.Message);
 				return false;
 			}		

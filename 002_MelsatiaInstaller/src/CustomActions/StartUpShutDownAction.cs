@@ -125,14 +125,17 @@ namespace Melsatia.Installer.CustomActions
 
             if (Status.Instance.CurrentStatus == InstallStatus.REMOVE) //Delete the registry key
             {
+                Microsoft.Win32.RegistryKey baseKey4 = Microsoft.Win32.Registry.LocalMachine;
                 try
                 {
-                    Microsoft.Win32.RegistryKey baseKey4 = Microsoft.Win32.Registry.LocalMachine;
                     baseKey4 = baseKey4.OpenSubKey("Software", true);
                     baseKey4.DeleteSubKeyTree("MelsatiaInstall");
+                    baseKey4.Close();
                 }
                 catch (Exception)
                 {
+                    if (baseKey4 != null)
+                        baseKey4.Close();
                     Status.Instance.Log.ErrorLog("Error removing MelsatiaInstall key");
                 }
             }
