@@ -8,7 +8,7 @@ using Xunit;
 namespace Melsatia.Tests
 {
     /// <summary>
-    /// Job 5: the install window's abort button asks and exits. xdotool clicks as a user would.
+    /// The install window's abort button asks and exits. xdotool clicks as a user would.
     /// </summary>
     public class AbortTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Melsatia.Tests
 {
     /// <summary>
-    /// Jobs 21 to 23: the README's example, as the installed client calls the library.
+    /// The README's example, as the installed client calls the library.
     /// </summary>
     public class ClientCallTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace Melsatia.Tests
 {
     /// <summary>
-    /// Jobs 10 to 20: each custom action installed and removed by Install.exe through ActionManager,
+    /// Each custom action installed and removed by Install.exe through ActionManager,
     /// alone in Actions.xml, in a sandbox and registry of its own.
     /// </summary>
     public class CustomActionTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace Melsatia.Tests
 {
     /// <summary>
-    /// Jobs 1 to 7: Install.exe run as the README starts it, against the update server stand-in.
+    /// Install.exe run as the README starts it, against the update server stand-in.
     /// </summary>
     public class InstallerJobTests
     {
