@@ -121,55 +121,55 @@ namespace Melsatia.Installer
             // try.
             try
             {
-                string StartMenuDir =
+                string shortcutPath =
                     System.Environment.GetFolderPath(
                     System.Environment.SpecialFolder.Programs);
 
-                StartMenuDir = Path.Combine(StartMenuDir, "Melsatia");
+                shortcutPath = Path.Combine(shortcutPath, "Melsatia");
 
-                if (System.IO.Directory.Exists(StartMenuDir))
+                if (System.IO.Directory.Exists(shortcutPath))
                 {
-                    System.IO.Directory.Delete(StartMenuDir,true);
+                    System.IO.Directory.Delete(shortcutPath,true);
                 }
 
-                StartMenuDir =
+                shortcutPath =
                     System.Environment.GetFolderPath(
                     System.Environment.SpecialFolder.Desktop);
 
                 // The desktop link is looked up on the current user's desktop.
-                StartMenuDir = Path.Combine(StartMenuDir,"Melsatia.lnk");
+                shortcutPath = Path.Combine(shortcutPath,"Melsatia.lnk");
 
-                if (System.IO.File.Exists(StartMenuDir))
+                if (System.IO.File.Exists(shortcutPath))
                 {
-                    System.IO.File.Delete(StartMenuDir);
+                    System.IO.File.Delete(shortcutPath);
                 }
 
-                StartMenuDir = Path.Combine(installDir, "Melsatia.lnk");
+                shortcutPath = Path.Combine(installDir, "Melsatia.lnk");
 
-                if (System.IO.File.Exists(StartMenuDir))
+                if (System.IO.File.Exists(shortcutPath))
                 {
-                    System.IO.File.Delete(StartMenuDir);
+                    System.IO.File.Delete(shortcutPath);
                 }
 
                 // This is the same link that CreateRun writes into run.txt.
-                StartMenuDir = Path.Combine(installDir, "Melsatia_Startup.lnk");
+                shortcutPath = Path.Combine(installDir, "Melsatia_Startup.lnk");
 
-                if (System.IO.File.Exists(StartMenuDir))
+                if (System.IO.File.Exists(shortcutPath))
                 {
-                    System.IO.File.Delete(StartMenuDir);
+                    System.IO.File.Delete(shortcutPath);
                 }
 
                 // Now look for the Startup link.
-                StartMenuDir =
+                shortcutPath =
                     System.Environment.GetFolderPath(
                     System.Environment.SpecialFolder.Startup);
 
-                StartMenuDir = Path.Combine(StartMenuDir,"melsatia.lnk");
+                shortcutPath = Path.Combine(shortcutPath,"melsatia.lnk");
                 try
                 {
-                    if (System.IO.File.Exists(StartMenuDir))
+                    if (System.IO.File.Exists(shortcutPath))
                     {
-                        System.IO.File.Delete(StartMenuDir);
+                        System.IO.File.Delete(shortcutPath);
                     }
                 }
                 catch (Exception e)

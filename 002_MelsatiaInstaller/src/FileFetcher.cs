@@ -25,7 +25,7 @@ namespace Melsatia.Installer
         private WebProxy proxy;
         private bool useProxy;
         private int count;
-        private int i;
+        private int progressStep;
         private bool terminate;
         private string destinationPath = Path.Combine(Environment.GetEnvironmentVariable("temp"), "Melsatia\\Installer");
         private object syncObj = new object();
@@ -403,7 +403,7 @@ namespace Melsatia.Installer
             {
                 fileMap.Reset();
                 count = 0;
-                i = 0;
+                progressStep = 0;
                 ExecuteThreads(new ThreadStart(UnGzipThreadProc));
                 Status.Instance.Log.InfoLog("Ungzipping finished...");
                 InstallAgzFiles();
@@ -475,7 +475,7 @@ namespace Melsatia.Installer
             {
                 if (ConsistencyManager.Instance.NetworkInstallation)
                 {
-                    InstallerUI.Instance.IncrementProgressBarWithOffest(Interlocked.Increment(ref i) - 1);
+                    InstallerUI.Instance.IncrementProgressBarWithOffest(Interlocked.Increment(ref progressStep) - 1);
                 }
                 else if (firstPass)
                 {
@@ -555,7 +555,7 @@ namespace Melsatia.Installer
 
             while (true)
             {
-                InstallerUI.Instance.IncrementProgressBarWithOffest(Interlocked.Increment(ref i) - 1);
+                InstallerUI.Instance.IncrementProgressBarWithOffest(Interlocked.Increment(ref progressStep) - 1);
 
                 FileMapEntry entry = GetFileMapEntry();
                 if (entry == null || terminate || directoryFailed)

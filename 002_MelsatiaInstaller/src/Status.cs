@@ -343,8 +343,8 @@ namespace Melsatia.Installer
 
                             try
                             {
-                                IWshRuntimeLibrary.IWshShortcut Shortcut = (IWshRuntimeLibrary.IWshShortcut)wsh.CreateShortcut(shortcutPath);
-                                string shortcutArguments = Shortcut.Arguments;
+                                IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)wsh.CreateShortcut(shortcutPath);
+                                string shortcutArguments = shortcut.Arguments;
                                 int iStart = shortcutArguments.IndexOf("{");
                                 productcode = shortcutArguments.Substring(iStart);
                             }
@@ -377,19 +377,19 @@ namespace Melsatia.Installer
                         
                         if (productcode != string.Empty)
                         {
-                            string path1 = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + productcode;
+                            string productEntryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + productcode;
 
-                            Microsoft.Win32.RegistryKey subKey1;
+                            Microsoft.Win32.RegistryKey productEntry;
                             try
                             {
-                                subKey1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path1);
+                                productEntry = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(productEntryPath);
                             }
                             catch (Exception)
                             {
                                 return false;
                             }
 
-                            if (subKey1 != null)
+                            if (productEntry != null)
                             {
                                 uninstallFile = System.IO.Path.Combine(Environment.SystemDirectory, @"msiexec.exe");
                                 uninstallArguments = @" /passive /x" + productcode;

@@ -126,14 +126,14 @@ namespace Melsatia.Installer
         /// <returns>true on suceeded else false</returns>
         public bool CreateUpgradeArea()
         {
-            string temp = string.Empty;
+            string installedVersion = string.Empty;
             RegistryKey key = Registry.LocalMachine;
 
             try
             {
                 //get the current version of the Melsatia client present
                 key = key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Melsatia");
-                temp = key.GetValue("DisplayVersion") as string;
+                installedVersion = key.GetValue("DisplayVersion") as string;
             }
             catch (Exception)
             {
@@ -152,27 +152,27 @@ namespace Melsatia.Installer
                 {
                 }
                 //check if the version is null
-                if ((temp == null) || (temp.Trim() == string.Empty))
+                if ((installedVersion == null) || (installedVersion.Trim() == string.Empty))
                 {
-                    temp = "1.0.0";
+                    installedVersion = "1.0.0";
                 }
             }
 
-            string baseArea = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "Melsatia\\Installer\\" + temp);
+            string baseArea = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "Melsatia\\Installer\\" + installedVersion);
             //create directory
-            string upares = Path.Combine(baseArea, "UpgradeArea");           
+            string areaPath = Path.Combine(baseArea, "UpgradeArea");           
             try
             {
                 //Check if the directory exists if not create it
-                Directory.CreateDirectory(upares);
-                baseArea = upares;
-                upares = Path.Combine(baseArea, "Files");
-                Directory.CreateDirectory(upares);
-                fileFetcher.DestinationPath = upares;
+                Directory.CreateDirectory(areaPath);
+                baseArea = areaPath;
+                areaPath = Path.Combine(baseArea, "Files");
+                Directory.CreateDirectory(areaPath);
+                fileFetcher.DestinationPath = areaPath;
 
-                upares = Path.Combine(baseArea, "Maps");
-                Directory.CreateDirectory(upares);
-                mapSaveArea = upares;
+                areaPath = Path.Combine(baseArea, "Maps");
+                Directory.CreateDirectory(areaPath);
+                mapSaveArea = areaPath;
              
             }
             catch (Exception e)

@@ -189,14 +189,14 @@ namespace Melsatia.Installer.CustomActions
         {
             logger.InfoLog("Statring pack downloads thread");
 
-            FileFetcher fetcher1 = new FileFetcher();
-            string test = string.Empty;
+            FileFetcher packFetcher = new FileFetcher();
+            string url = string.Empty;
 
             while (true)
             {
-                test = GetNextUrl();
-                logger.InfoLog("Url to be downloaded :" + test);
-                if (test == null || status == false)
+                url = GetNextUrl();
+                logger.InfoLog("Url to be downloaded :" + url);
+                if (url == null || status == false)
                 {
                     lock (syncObj)
                     {
@@ -214,10 +214,10 @@ namespace Melsatia.Installer.CustomActions
                 try
                 {
                     string file = string.Empty;
-                    file = fetcher1.FetchFile(test);
+                    file = packFetcher.FetchFile(url);
                     if (file == string.Empty)
                     {
-                        logger.ErrorLog("Unable to download the package file from URL :" + test);
+                        logger.ErrorLog("Unable to download the package file from URL :" + url);
                     }
                     else
                     {

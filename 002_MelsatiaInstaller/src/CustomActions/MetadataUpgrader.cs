@@ -410,7 +410,7 @@ namespace Melsatia.Installer.CustomActions
                         xmlSb.Append("  </store>\n");
                         break;
                     case "appsettings":
-                        bool message = true;
+                        bool addDefaults = true;
                         xmlSb.Append("  <appsettings>\n");
                         foreach (XmlNode child in node.ChildNodes)
                         {
@@ -456,23 +456,23 @@ namespace Melsatia.Installer.CustomActions
                                     xmlSb.Append("    <NoProxyList>").Append(EscapeXmlText(child.InnerText)).Append("</NoProxyList>\n");
                                     break;
                                 case "showpopupforcapturepage":
-                                    message = false;
+                                    addDefaults = false;
                                     xmlSb.Append("    <ShowPopupForCapturePage>").Append(EscapeXmlText(child.InnerText)).Append("</ShowPopupForCapturePage>\n");
                                     break;
                                 case "datapath":
-                                    message = false;
+                                    addDefaults = false;
                                     xmlSb.Append("    <DataPath>").Append(EscapeXmlText(child.InnerText)).Append("</DataPath>\n");
                                     break;
                                 case "showmelsatiaalert":
-                                    message = false;
+                                    addDefaults = false;
                                     xmlSb.Append("    <ShowMelsatiaAlert>").Append(EscapeXmlText(child.InnerText)).Append("</ShowMelsatiaAlert>\n");
                                     break;
                                 case "showmelsatiacontentbrowsefolder":
-                                    message = false;
+                                    addDefaults = false;
                                     xmlSb.Append("    <ShowMelsatiaContentBrowseFolder>").Append(EscapeXmlText(child.InnerText)).Append("</ShowMelsatiaContentBrowseFolder>\n");
                                     break;
                                 case "lastmessageid":
-                                    message = false;
+                                    addDefaults = false;
                                     xmlSb.Append("    <LastMessageId>").Append(EscapeXmlText(child.InnerText)).Append("</LastMessageId>\n");
                                     break;
                                 case "language":
@@ -482,7 +482,7 @@ namespace Melsatia.Installer.CustomActions
                                     return xmlSb.Remove(0, xmlSb.Length).Append("AlreadyUpdated");
                             }
                         }
-                        if (message)
+                        if (addDefaults)
                         {
                             xmlSb.Append("    <ShowPopupForCapturePage>").Append("true").Append("</ShowPopupForCapturePage>\n");
                             xmlSb.Append("    <DataPath>").Append(EscapeXmlText(_basePath)).Append("</DataPath>\n");

@@ -98,12 +98,12 @@ namespace Melsatia.Installer.CustomActions
                         if (install)
                         {
                             //Make a key log to say Search Radar IE IS istalled
-                            Microsoft.Win32.RegistryKey software8 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\SearchRadarInstall");
-                            if (software8 == null)
+                            Microsoft.Win32.RegistryKey standaloneKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\SearchRadarInstall");
+                            if (standaloneKey == null)
                             {
-                                Microsoft.Win32.RegistryKey baseKey18 = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\SearchRadarInstallIE");
-                                baseKey18.Close();
-                                baseKey18 = null;
+                                Microsoft.Win32.RegistryKey ieInstallKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\SearchRadarInstallIE");
+                                ieInstallKey.Close();
+                                ieInstallKey = null;
                                 Status.Instance.Log.InfoLog("Made reg entry for SR IE installation");
 
                                 p.GacInstall(assemblyPath);
@@ -114,8 +114,8 @@ namespace Melsatia.Installer.CustomActions
                             }
                             else
                             {
-                                software8.Close();
-                                software8 = null;
+                                standaloneKey.Close();
+                                standaloneKey = null;
                                 Status.Instance.Log.InfoLog("StandAlone SearchRadarIE found Not installed");
                             }
                         }
@@ -123,15 +123,15 @@ namespace Melsatia.Installer.CustomActions
                         {
 
                             //if SearchRadarIE key found, delete it && uninstall radaDLLs
-                            Microsoft.Win32.RegistryKey software9 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\SearchRadarInstallIE");
-                            if (software9 != null)
+                            Microsoft.Win32.RegistryKey ieInstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\SearchRadarInstallIE");
+                            if (ieInstallKey != null)
                             {
-                                software9.Close();
-                                software9 = null;
-                                Microsoft.Win32.RegistryKey baseKey19 = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software");
-                                baseKey19.DeleteSubKey("SearchRadarInstallIE");
-                                baseKey19.Close();
-                                baseKey19 = null;
+                                ieInstallKey.Close();
+                                ieInstallKey = null;
+                                Microsoft.Win32.RegistryKey softwareKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software");
+                                softwareKey.DeleteSubKey("SearchRadarInstallIE");
+                                softwareKey.Close();
+                                softwareKey = null;
                                 Status.Instance.Log.InfoLog("Remove regEntry for ie stats");
 
                                 p.UnRegisterAssembly(assemblyPath);
@@ -167,20 +167,20 @@ namespace Melsatia.Installer.CustomActions
             {
                 Status.Instance.Log.InfoLog((install ? "Installing" : "Uninstalling") + " Firefox toolbars");
 
-                Microsoft.Win32.RegistryKey baseKey8 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Mozilla\\Mozilla Firefox");
-                if (baseKey8 != null)
+                Microsoft.Win32.RegistryKey firefoxKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Mozilla\\Mozilla Firefox");
+                if (firefoxKey != null)
                 {
-                    string[] versions = baseKey8.GetSubKeyNames();
+                    string[] versions = firefoxKey.GetSubKeyNames();
                     if (versions != null && versions.Length > 0)
                     {
                         for (int i = 0; i < versions.Length; i++)
                         {
                             try
                             {
-                                Microsoft.Win32.RegistryKey baseKey9 = baseKey8.OpenSubKey(versions[i] + "\\Main");
-                                if (baseKey9 != null)
+                                Microsoft.Win32.RegistryKey mainKey = firefoxKey.OpenSubKey(versions[i] + "\\Main");
+                                if (mainKey != null)
                                 {
-                                    string ffInstallDir = (string)baseKey9.GetValue("Install Directory");
+                                    string ffInstallDir = (string)mainKey.GetValue("Install Directory");
                                     if (ffInstallDir != null && ffInstallDir != string.Empty && Directory.Exists(ffInstallDir))
                                     {
                                         string destDir = Path.Combine(ffInstallDir, "extensions");
@@ -225,8 +225,8 @@ namespace Melsatia.Installer.CustomActions
                                             Status.Instance.Log.ErrorLog("Action failed at firecache: " + e.Message);
                                         }
                                     }
-                                    baseKey9.Close();
-                                    baseKey9 = null;
+                                    mainKey.Close();
+                                    mainKey = null;
                                 }
                             }
                             catch (Exception e)
@@ -235,8 +235,8 @@ namespace Melsatia.Installer.CustomActions
                             }
                         }
                     }
-                    baseKey8.Close();
-                    baseKey8 = null;
+                    firefoxKey.Close();
+                    firefoxKey = null;
                 }                
             }
             catch (Exception e)
@@ -382,8 +382,8 @@ namespace Melsatia.Installer.CustomActions
                 {
                     //read exception list
                     Status.Instance.Log.InfoLog("Adding Exception list..");
-                    Microsoft.Win32.RegistryKey baseKey8 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings");
-                    object exceptionListVal = baseKey8.GetValue("ProxyOverride");
+                    Microsoft.Win32.RegistryKey settingsKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings");
+                    object exceptionListVal = settingsKey.GetValue("ProxyOverride");
                     string exceptionList = string.Empty;
                     if (exceptionListVal != null)
                     {
@@ -394,18 +394,18 @@ namespace Melsatia.Installer.CustomActions
                         exceptionList = exceptionStr + ";" + exceptionList;
                     }
                     //set Exception List again
-                    baseKey8.SetValue("ProxyOverride", exceptionList);
+                    settingsKey.SetValue("ProxyOverride", exceptionList);
                     //close all keys
-                    baseKey8.Close();
-                    baseKey8 = null;
+                    settingsKey.Close();
+                    settingsKey = null;
                     Status.Instance.Log.InfoLog("Made exception list.. " + exceptionList);
                     return true;
                 }
                 else
                 {
                     Status.Instance.Log.InfoLog("Removing From Exception list..");
-                    Microsoft.Win32.RegistryKey baseKey8 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
-                    object exceptionListVal = baseKey8.GetValue("ProxyOverride");
+                    Microsoft.Win32.RegistryKey settingsKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
+                    object exceptionListVal = settingsKey.GetValue("ProxyOverride");
                     string exceptionList = "";
                     if (exceptionListVal != null)
                     {
@@ -427,10 +427,10 @@ namespace Melsatia.Installer.CustomActions
                     }
 
                     //set Exception List again
-                    baseKey8.SetValue("ProxyOverride", exceptionList);
+                    settingsKey.SetValue("ProxyOverride", exceptionList);
                     //close all keys
-                    baseKey8.Close();
-                    baseKey8 = null;
+                    settingsKey.Close();
+                    settingsKey = null;
                     Status.Instance.Log.InfoLog("Removed Exception list.. new exception List: " + exceptionList);
                     return true;
                 }
