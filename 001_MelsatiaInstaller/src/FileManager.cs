@@ -379,13 +379,13 @@ namespace Melsatia.Installer
                     }
                     if (Status.Instance.Type == InstallerVersion.MSI)
                     {
-                        RegistryKey hklm = Registry.CurrentUser.OpenSubKey("Software\\MelsatiaInstall", true);
+                        RegistryKey installKey = Registry.CurrentUser.OpenSubKey("Software\\MelsatiaInstall", true);
 
 
-                        if (hklm != null)
+                        if (installKey != null)
                         {
-                            hklm.CreateSubKey("UpgradeOn").Close();
-                            hklm.Close();
+                            installKey.CreateSubKey("UpgradeOn").Close();
+                            installKey.Close();
                         }
 
 
@@ -410,10 +410,10 @@ namespace Melsatia.Installer
                         theprocs = Process.GetProcessesByName("Install-melsatia");
                         if (theprocs.Length != 0)
                         {
-                            foreach (Process foo in theprocs)
+                            foreach (Process proc in theprocs)
                             {
                                 ctr = 0;
-                                while (!foo.HasExited)
+                                while (!proc.HasExited)
                                 {
                                     ctr += 4000;
                                     Thread.Sleep(4000);
@@ -423,7 +423,7 @@ namespace Melsatia.Installer
                             }
                         }
                     }
-                    catch (Exception exd)
+                    catch (Exception)
                     {
                         
                     }
@@ -490,7 +490,7 @@ namespace Melsatia.Installer
                             rk.Close();
 
                         }
-                        catch (Exception e1)
+                        catch (Exception)
                         {
                             //uninstall will fail anyway. So don't worry.
                         }
@@ -503,7 +503,7 @@ namespace Melsatia.Installer
                             rk.Close();
 
                         }
-                        catch (Exception e1)
+                        catch (Exception)
                         {
                             //uninstall will fail anyway. So don't worry.
                         }
@@ -515,10 +515,10 @@ namespace Melsatia.Installer
                         {
                             
                             SmallDialog sd = new SmallDialog();
-                            String message = InstallerResourceManager.Instance.GetResourceString("GuestUninstallCaption");
-                            String caption = InstallerResourceManager.Instance.GetResourceString("GuestUninstall");
+                            String caption = InstallerResourceManager.Instance.GetResourceString("GuestUninstallCaption");
+                            String message = InstallerResourceManager.Instance.GetResourceString("GuestUninstall");
                             String button = InstallerResourceManager.Instance.GetResourceString("Ok");
-                            sd.SetVariables(message, caption, button, "");
+                            sd.SetVariables(caption, message, button, "");
                             sd.ShowDialog();
                             return;
                         }

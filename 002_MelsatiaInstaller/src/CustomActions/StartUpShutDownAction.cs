@@ -63,10 +63,10 @@ namespace Melsatia.Installer.CustomActions
                         {
                             try
                             {
-                                Microsoft.Win32.RegistryKey versionADNetKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\MelsatiaInstall");
-                                string portToUse = versionADNetKey.GetValue("Port") as string;
-                                string tokenToUse = versionADNetKey.GetValue("Token") as string;
-                                versionADNetKey.Close();
+                                Microsoft.Win32.RegistryKey installKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\MelsatiaInstall");
+                                string portToUse = installKey.GetValue("Port") as string;
+                                string tokenToUse = installKey.GetValue("Token") as string;
+                                installKey.Close();
 
                                 string getCommand = "http://127.0.0.1:";
                                 getCommand += portToUse;
@@ -120,22 +120,21 @@ namespace Melsatia.Installer.CustomActions
 
         private void RemoveAppData()
         {
-            string exePath = Status.Instance.InstallDirectory;
             Status.Instance.Log.InfoLog("Removing Appdata");
 
             if (Status.Instance.CurrentStatus == InstallStatus.REMOVE) //Delete the registry key
             {
-                Microsoft.Win32.RegistryKey baseKey4 = Microsoft.Win32.Registry.LocalMachine;
+                Microsoft.Win32.RegistryKey softwareKey = Microsoft.Win32.Registry.LocalMachine;
                 try
                 {
-                    baseKey4 = baseKey4.OpenSubKey("Software", true);
-                    baseKey4.DeleteSubKeyTree("MelsatiaInstall");
-                    baseKey4.Close();
+                    softwareKey = softwareKey.OpenSubKey("Software", true);
+                    softwareKey.DeleteSubKeyTree("MelsatiaInstall");
+                    softwareKey.Close();
                 }
                 catch (Exception)
                 {
-                    if (baseKey4 != null)
-                        baseKey4.Close();
+                    if (softwareKey != null)
+                        softwareKey.Close();
                     Status.Instance.Log.ErrorLog("Error removing MelsatiaInstall key");
                 }
             }
