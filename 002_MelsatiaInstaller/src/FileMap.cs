@@ -18,7 +18,7 @@ namespace Melsatia.Installer
 		private Hashtable fileHash; 
 		private IDictionaryEnumerator enumerator;
 		private bool startAgain=true;
-		private object sycObj = new object(); 
+		private object syncObj = new object(); 
 		private string version;
 		public string InstallerVersion
 		{
@@ -255,7 +255,7 @@ namespace Melsatia.Installer
 
 		public bool AddFileMapEntry(FileMapEntry entry)
 		{
-			lock(sycObj) 
+			lock(syncObj) 
 			{
 
 				/// Check for the entry if already exists

@@ -30,7 +30,7 @@ public class LanguageList
 	{
 		lock(m_lock)
 		{
-			if (!Initalized)
+			if (!Initialized)
 			{
 				initializeLanguageList();
 			}
@@ -40,7 +40,7 @@ public class LanguageList
 
 	public static string GetCurrentLangSupportFile()
 	{
-		if (!Initalized)
+		if (!Initialized)
 		{
 			initializeLanguageList();
 		}
@@ -57,7 +57,7 @@ public class LanguageList
 		{
 			if(!System.IO.File.Exists(SupportedLanguagesXml))
 			{
-				Initalized = true;
+				Initialized = true;
 				readLanguageList.Add("en-GB","English");
 				return readLanguageList;
 			}
@@ -75,7 +75,7 @@ public class LanguageList
 						System.Xml.XmlElement objCCode = nodeCCode as System.Xml.XmlElement;
 						if (objCCode != null)
 						{
-							if (objCCode.Name.ToLower().Equals(LANGUAGE_COUNTYRY_CODE))
+							if (objCCode.Name.ToLower().Equals(LANGUAGE_COUNTRY_CODE))
 							{
 								countryCode = objCCode.InnerText.Trim();
 							}
@@ -100,13 +100,13 @@ public class LanguageList
 			Status.Instance.Log.ErrorLog(e.ToString());
 		}
 		supportedLangDoc=null;
-		Initalized = true;
+		Initialized = true;
 		return readLanguageList;
 	}
 
 	public static string getCultureInfoFromName(string LanguageName)
 	{
-		if (!Initalized)
+		if (!Initialized)
 		{
 			initializeLanguageList();
 		}
@@ -126,7 +126,7 @@ public class LanguageList
 
 	public static string getNameFromCultureInfo(string LanguageCultureInfo)
 	{
-		if (!Initalized)
+		if (!Initialized)
 		{
 			initializeLanguageList();
 		}
@@ -147,7 +147,7 @@ public class LanguageList
 
 	public static string getLanguageList()
 	{
-		if (!Initalized)
+		if (!Initialized)
 		{
 			initializeLanguageList();
 		}
@@ -218,14 +218,14 @@ public class LanguageList
 
 	private static string SUPPORTED_LANGUAGES_FILE = System.IO.Path.Combine(System.IO.Path.Combine("$MELSATIA_DATA_PATH$",System.IO.Path.Combine("Melsatia","LanguageResources")),"SupportedLanguages.xml");
 	private static System.Collections.Hashtable languageList=null;
-	private static bool Initalized = false;
+	private static bool Initialized = false;
 	private static object m_lock = new object();
 	private static string CurrentSupportFile = SUPPORTED_LANGUAGES_FILE;
 	public const string SUPPORT_LANGUAGES_FILE_NAME = "SupportedLanguages.xml";
 	private static object dpLock = new object();
 	private static string DATA_PATH = string.Empty;
 	private const string LANGUAGE = "language";
-	private const string LANGUAGE_COUNTYRY_CODE = "languagecountrycode";
+	private const string LANGUAGE_COUNTRY_CODE = "languagecountrycode";
 	private const string LANGUAGE_NAME = "languagename";
 }
 }

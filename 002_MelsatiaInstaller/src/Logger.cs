@@ -8,14 +8,14 @@ public class Logger
 	{
 		logPath = System.IO.Path.Combine( System.Environment.GetEnvironmentVariable("TEMP"),@"Melsatia\Logs\InstallerLogs\log.txt");
 		networkLog= false;
-		InitializaLogger();	
+		InitializeLogger();	
 		Close();
 	}
 	public Logger(string path)
 	{
 		logPath = path;
 		networkLog= false;
-		InitializaLogger();
+		InitializeLogger();
 		Close();
 	}
 	public Logger(string path,bool networkLog)
@@ -24,7 +24,7 @@ public class Logger
 		this.networkLog = networkLog;
 	}
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-	private void InitializaLogger()
+	private void InitializeLogger()
 	{
 		if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(logPath))) 
 		{
@@ -41,7 +41,7 @@ public class Logger
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 	public void ErrorLog(string message)
 	{
-		InitializaLogger();
+		InitializeLogger();
 		string logMessage = System.DateTime.Now.ToString() + " : ERROR :" + message;
 		try
 		{
@@ -58,7 +58,7 @@ public class Logger
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 	public void InfoLog(string message)
 	{
-		InitializaLogger();
+		InitializeLogger();
 		string logMessage = System.DateTime.Now.ToString()+" : INFO :"+message;
 		try
 		{
@@ -74,7 +74,7 @@ public class Logger
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 	public void DebugLog(string message)
 	{
-		InitializaLogger();
+		InitializeLogger();
 		string logMessage = System.DateTime.Now.ToString()+" : DEBUG :"+message;
 		try
 		{
