@@ -339,10 +339,9 @@ namespace Melsatia.Installer
                     runTxt = Path.Combine(runTxt,"run.txt");
 
                     string path = "Melsatia_Startup.lnk";
-                    string fileName = runTxt;
-                    Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                    Directory.CreateDirectory(Path.GetDirectoryName(runTxt));
                 
-                    StreamWriter sw = new StreamWriter(fileName);
+                    StreamWriter sw = new StreamWriter(runTxt);
                     if (sw != null)
                     {
                         // The user has allowed Melsatia to start client on startup

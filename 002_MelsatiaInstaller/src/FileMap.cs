@@ -409,7 +409,7 @@ namespace Melsatia.Installer
 				BinaryFormatter formatter = new BinaryFormatter();
 				
 				/// save the build information, on disk only: the entries stay FileMapEntry values
-				this.fileHash["Version"] = this.version.ToString();				
+				this.fileHash["Version"] = this.version;				
 				formatter.Serialize(stream,this.fileHash);	
 				stream.Close();
 			}
@@ -440,7 +440,7 @@ namespace Melsatia.Installer
 				BinaryFormatter formatter = new BinaryFormatter();
 				
 				/// save the build information, on disk only: the entries stay FileMapEntry values
-				this.fileHash["Version"] = this.version.ToString();				
+				this.fileHash["Version"] = this.version;				
 				formatter.Serialize(stream,this.fileHash);	
 				stream.Close();
 			}

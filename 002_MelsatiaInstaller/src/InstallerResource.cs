@@ -75,7 +75,7 @@ namespace Melsatia.Installer
 
                 // Any path or load failure is rethrown as an ApplicationException, prefixed with
                 // the app domain name and keeping only the inner message.
-                throw new ApplicationException(AppDomain.CurrentDomain.FriendlyName.ToString() + " :GetResource Unable to get Resource info\n" + ex.Message);
+                throw new ApplicationException(AppDomain.CurrentDomain.FriendlyName + " :GetResource Unable to get Resource info\n" + ex.Message);
             }
             return objResourceManager;
         }

@@ -216,7 +216,7 @@ public class LanguageList
 		}
 	}
 
-	private static string SUPPORTED_LANGUAGES_FILE = System.IO.Path.Combine(System.IO.Path.Combine("$MELSATIA_DATA_PATH$",System.IO.Path.Combine("Melsatia","LanguageResources")),"SupportedLanguages.xml");
+	private static string SUPPORTED_LANGUAGES_FILE = System.IO.Path.Combine(System.IO.Path.Combine("$MELSATIA_DATA_PATH$",System.IO.Path.Combine("Melsatia","LanguageResources")),SUPPORT_LANGUAGES_FILE_NAME);
 	private static System.Collections.Hashtable languageList=null;
 	private static bool Initialized = false;
 	private static object m_lock = new object();

@@ -26,8 +26,7 @@ namespace Melsatia.Installer.CustomActions
 
 			message = InstallerResourceManager.Instance.GetResourceString("CreatingEntries");
 			InstallerUI.Instance.IncrementProgressBarBy(10);
-			bool tempResult =  CreateEntry(true)&&InstallTrackerInfo(true)&&AddWpkInfo(true);
-			return tempResult;
+			return CreateEntry(true)&&InstallTrackerInfo(true)&&AddWpkInfo(true);
 		}
 
 		public bool UpgradeProcessAction()

@@ -84,7 +84,7 @@ namespace Melsatia.Installer.CustomActions
                 const int CSIDL_PROGRAMS = 23;
                 const int CSIDL_COMMON_DESKTOPDIRECTORY = 25;
                 
-                SHGetSpecialFolderPath(new IntPtr(0), sb, CSIDL_PROGRAMS, 0);
+                SHGetSpecialFolderPath(IntPtr.Zero, sb, CSIDL_PROGRAMS, 0);
                 shortcutPath = sb.ToString();
                 shortcutPath = Path.Combine(shortcutPath, "Melsatia");
                 if (!Directory.Exists(shortcutPath))
@@ -155,7 +155,7 @@ namespace Melsatia.Installer.CustomActions
 
 
                 //DesktopShortcut
-                SHGetSpecialFolderPath(new IntPtr(0), sb, CSIDL_COMMON_DESKTOPDIRECTORY, 0);
+                SHGetSpecialFolderPath(IntPtr.Zero, sb, CSIDL_COMMON_DESKTOPDIRECTORY, 0);
                 shortcutPath = Status.Instance.InstallDirectory;
                 shortcutPath = Path.Combine(shortcutPath, "Melsatia.lnk");
                 shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutPath);
@@ -188,7 +188,7 @@ namespace Melsatia.Installer.CustomActions
                 InstallerUI.Instance.SetlabelText(message);
                 const int CSIDL_PROGRAMS = 23;
                 const int CSIDL_COMMON_DESKTOPDIRECTORY = 25;
-                SHGetSpecialFolderPath(new IntPtr(0), sb, CSIDL_PROGRAMS, 0);
+                SHGetSpecialFolderPath(IntPtr.Zero, sb, CSIDL_PROGRAMS, 0);
                 string shortcutPath = sb.ToString();
                 shortcutPath = Path.Combine(shortcutPath, "Melsatia");
                 try
@@ -206,7 +206,7 @@ namespace Melsatia.Installer.CustomActions
                     InstallerUI.Instance.ShowMessage(exc.Message);
                 }                
 
-                SHGetSpecialFolderPath(new IntPtr(0), sb, CSIDL_COMMON_DESKTOPDIRECTORY, 0);                
+                SHGetSpecialFolderPath(IntPtr.Zero, sb, CSIDL_COMMON_DESKTOPDIRECTORY, 0);                
                 shortcutPath = sb.ToString();
                 shortcutPath = Path.Combine(shortcutPath, "Melsatia.lnk");
                 try

@@ -58,7 +58,7 @@ namespace Melsatia.Installer.CustomActions
                     shell = new IWshRuntimeLibrary.WshShellClass();
                     const int CSIDL_PROGRAMS = 23;
 
-                    Shortcuts.SHGetSpecialFolderPath(new IntPtr(0), sb, CSIDL_PROGRAMS, 0);
+                    Shortcuts.SHGetSpecialFolderPath(IntPtr.Zero, sb, CSIDL_PROGRAMS, 0);
                     shortcutPath = sb.ToString();
                     shortcutPath = Path.Combine(shortcutPath, "Melsatia");
                     if (!Directory.Exists(shortcutPath))
@@ -471,10 +471,9 @@ namespace Melsatia.Installer.CustomActions
                 runFilePath = Path.Combine(runFilePath, "Melsatia");
                 runFilePath = Path.Combine(runFilePath, "run.txt");
                 string ShortcutLocation = "Melsatia_Startup.lnk";
-                string RunFilePath = runFilePath;
-                Directory.CreateDirectory(Path.GetDirectoryName(RunFilePath));
+                Directory.CreateDirectory(Path.GetDirectoryName(runFilePath));
 
-                StreamWriter sw = new StreamWriter(RunFilePath);
+                StreamWriter sw = new StreamWriter(runFilePath);
                 if (sw != null)
                 {
                     string portUsed = "9766";
