@@ -599,8 +599,8 @@ namespace Melsatia.Installer
 
 				//A flag to check whether the content installer needs to be downloaded with the parent packages
 				//You would not want content packagers
-				string con = GetConfigParams("ContentInstaller").Trim();
-				if (con.Equals("true"))
+				string contentInstaller = GetConfigParams("ContentInstaller").Trim();
+				if (contentInstaller.Equals("true"))
 				{
 					contentInstallerFlag = true;
 				}
@@ -915,11 +915,11 @@ namespace Melsatia.Installer
 						}
 						foreach (System.IO.DirectoryInfo item in agz)
 						{
-							System.IO.FileInfo[] ifx = null;
-							ifx = item.GetFiles("InstallFiles.xml", System.IO.SearchOption.TopDirectoryOnly);
-							if (ifx != null)
+							System.IO.FileInfo[] installFiles = null;
+							installFiles = item.GetFiles("InstallFiles.xml", System.IO.SearchOption.TopDirectoryOnly);
+							if (installFiles != null)
 							{
-								string filepath = ifx[0].FullName;
+								string filepath = installFiles[0].FullName;
 								System.Xml.XPath.XPathDocument file = new System.Xml.XPath.XPathDocument(filepath);
 								System.Xml.XPath.XPathNavigator navigator = file.CreateNavigator();
 								System.Xml.XPath.XPathExpression expression = navigator.Compile("/InstallFiles/Files/file");

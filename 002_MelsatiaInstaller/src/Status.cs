@@ -250,12 +250,12 @@ namespace Melsatia.Installer
         private bool MelsatiaInstalled()
         {
             string subKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Melsatia";
-            string suid = @"Software\MelsatiaInstall";
+            string installKeyPath = @"Software\MelsatiaInstall";
             string installType = string.Empty;
             try
             {
                 Microsoft.Win32.RegistryKey subKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKeyPath);
-                Microsoft.Win32.RegistryKey userWideSubKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(suid);
+                Microsoft.Win32.RegistryKey userWideSubKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(installKeyPath);
                 if (subKey != null)
                 {
                     installType = subKey.GetValue(@"Type") as string;
@@ -324,14 +324,14 @@ namespace Melsatia.Installer
                 {
                     
                     string cuSid = GetCUMelsatiaInstall();
-                    Microsoft.Win32.RegistryKey suidKey;
+                    Microsoft.Win32.RegistryKey userInstallKey;
                     
-                    suidKey = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(cuSid, suid));
-                    if (suidKey != null)
+                    userInstallKey = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(cuSid, installKeyPath));
+                    if (userInstallKey != null)
                     {
-                        string path = suidKey.GetValue("TargetDir") as string;
-                        installedVersion = suidKey.GetValue(@"Version") as string;
-                        suidKey.Close();
+                        string path = userInstallKey.GetValue("TargetDir") as string;
+                        installedVersion = userInstallKey.GetValue(@"Version") as string;
+                        userInstallKey.Close();
                         
                         if (path == null && installedVersion != null)
                         {
@@ -359,9 +359,9 @@ namespace Melsatia.Installer
                         {
                             try
                             {
-                                suidKey = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(cuSid, @"Software"), true);
-                                suidKey.DeleteSubKeyTree(@"MelsatiaInstall");
-                                suidKey.Close();
+                                userInstallKey = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(cuSid, @"Software"), true);
+                                userInstallKey.DeleteSubKeyTree(@"MelsatiaInstall");
+                                userInstallKey.Close();
                                 return false;
                             }
                             catch(Exception)
@@ -421,7 +421,7 @@ namespace Melsatia.Installer
 
         private string GetCUMelsatiaInstall()
         {
-            string suid = @"Software\MelsatiaInstall";
+            string installKeyPath = @"Software\MelsatiaInstall";
             string[] cuSids = Microsoft.Win32.Registry.Users.GetSubKeyNames();
 
             Microsoft.Win32.RegistryKey subKeyCU;
@@ -429,7 +429,7 @@ namespace Melsatia.Installer
             {
                 try
                 {
-                    subKeyCU = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(s, suid));
+                    subKeyCU = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(s, installKeyPath));
                     if (subKeyCU != null)
                     {
                         subKeyCU.Close();

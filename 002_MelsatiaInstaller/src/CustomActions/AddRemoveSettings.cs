@@ -45,10 +45,10 @@ namespace Melsatia.Installer.CustomActions
 			
 			InstallerUI.Instance.IncrementProgressBarBy(10);
             this.CleanAllCURegistry();
-			bool tempResult1 = this.CreateEntry(false);
-			bool tempResult2 = this.InstallTrackerInfo(false);
-			bool tempResult3 =  this.AddWpkInfo(false);
-			if(tempResult1 && tempResult2 && tempResult3)
+			bool entryRemoved = this.CreateEntry(false);
+			bool trackerRemoved = this.InstallTrackerInfo(false);
+			bool wpkRemoved =  this.AddWpkInfo(false);
+			if(entryRemoved && trackerRemoved && wpkRemoved)
 				return true;
 			return false;
 		}
