@@ -324,14 +324,14 @@ namespace Melsatia.Installer
                 {
                     
                     string cuSid = GetCUMelsatiaInstall();
-                    Microsoft.Win32.RegistryKey userInstallKey;
+                    Microsoft.Win32.RegistryKey userKey;
                     
-                    userInstallKey = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(cuSid, installKeyPath));
-                    if (userInstallKey != null)
+                    userKey = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(cuSid, installKeyPath));
+                    if (userKey != null)
                     {
-                        string path = userInstallKey.GetValue("TargetDir") as string;
-                        installedVersion = userInstallKey.GetValue(@"Version") as string;
-                        userInstallKey.Close();
+                        string path = userKey.GetValue("TargetDir") as string;
+                        installedVersion = userKey.GetValue(@"Version") as string;
+                        userKey.Close();
                         
                         if (path == null && installedVersion != null)
                         {
@@ -359,9 +359,9 @@ namespace Melsatia.Installer
                         {
                             try
                             {
-                                userInstallKey = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(cuSid, @"Software"), true);
-                                userInstallKey.DeleteSubKeyTree(@"MelsatiaInstall");
-                                userInstallKey.Close();
+                                userKey = Microsoft.Win32.Registry.Users.OpenSubKey(Path.Combine(cuSid, @"Software"), true);
+                                userKey.DeleteSubKeyTree(@"MelsatiaInstall");
+                                userKey.Close();
                                 return false;
                             }
                             catch(Exception)
